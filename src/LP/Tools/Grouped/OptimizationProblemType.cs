@@ -1,0 +1,96 @@
+using System.ComponentModel;
+
+namespace LP.Tools.Grouped;
+
+/// <summary>
+/// Explicit optimization problem type to eliminate heuristic detection errors
+/// </summary>
+[Description("Specialized constraint-based optimization problem type")]
+public enum OptimizationProblemType
+{
+    /// <summary>
+    /// General Constraint Programming (CP-SAT)
+    /// Use for: Sudoku, N-Queens, Magic Square, scheduling with AllDifferent, complex constraints
+    /// Capabilities: AllDifferent, Circuit, Inverse, Automaton, NoOverlap, GlobalCardinality
+    /// Examples: Sudoku puzzles, seating arrangements with restrictions, round-robin tournaments
+    /// </summary>
+    [Description("General Constraint Programming (CP-SAT) - For Sudoku, N-Queens, Magic Square, and scheduling with complex constraints like AllDifferent, Circuit, Inverse. Use this for classic puzzles and general constraint satisfaction problems.")]
+    ConstraintProgramming,
+
+    /// <summary>
+    /// LAP.Assignment problems
+    /// Use for: worker assignment, task allocation, Hungarian algorithm
+    /// </summary>
+    [Description("Solve assignment problems where workers/agents are assigned to tasks. Use for: assigning workers to tasks, task allocation, Hungarian algorithm cost optimization")]
+    Assignment,
+
+    /// <summary>
+    /// LAP.Job Shop Scheduling
+    /// Use for: manufacturing job scheduling with NoOverlap and LinearExpr makespan minimization
+    /// </summary>
+    [Description("Solve job shop scheduling problems where jobs must be scheduled on machines with precedence constraints and NoOverlap. Use for: manufacturing job scheduling, production planning, minimizing makespan or total tardiness")]
+    JobShopScheduling,
+
+    /// <summary>
+    /// LAP.2D Bin Packing
+    /// Use for: 2D rectangle placement, strip packing, NoOverlap2D
+    /// </summary>
+    [Description("Solve 2D bin packing / rectangle placement problems. Use for: packing rectangles into fixed-size containers without overlap, strip packing, NoOverlap2D constraint")]
+    BinPacking,
+
+    /// <summary>
+    /// LAP.Knapsack problems
+    /// Use for: resource allocation, item selection
+    /// </summary>
+    [Description("Solve knapsack (1D/2D/3D) problems with capacity constraints. Use for: item selection under weight/volume limits, resource allocation, value maximization")]
+    Knapsack,
+
+    /// <summary>
+    /// LAP.Polygon 2D Bin Packing
+    /// Use for: Polygon packing into rectangular bins with demands
+    /// </summary>
+    [Description("Solve polygon packing problems. Use for: packing convex polygons into rectangular bins with demand quantities, minimizing area, multi-bin polygon placement")]
+    PolygonPacking,
+
+    /// <summary>
+    /// Vehicle Routing Problem (Standard VRP)
+    /// Use for: vehicle routing, capacity constraints, fleet management
+    /// </summary>
+    [Description("Solve vehicle routing problems (VRP, CVRP, VRPTW). Use for: routing vehicles with capacity constraints, delivery routing, fleet management, travel distance optimization")]
+    VehicleRouting,
+
+    /// <summary>
+    /// Explicit TSP (Traveling Salesman Problem) routing.
+    /// Single-vehicle routing that minimizes total distance while visiting all nodes.
+    /// </summary>
+    [Description("Solve TSP (Traveling Salesman Problem). USE THIS for any traveling salesman problem: minimize distance while visiting all nodes. Examples: TSP, traveling salesman, shortest route through cities, delivery route, visiting all points")]
+    TSP,
+
+    /// <summary>
+    /// Maximum flow in networks.
+    /// Use for: communication networks, pipeline bandwidth, max throughput problems.
+    /// </summary>
+    [Description("Solve maximum flow in networks. USE THIS for max bandwidth, max throughput, or flow capacity questions. Examples: max network flow, bandwidth optimization, maximum pipeline capacity, throughput maximization")]
+    MaxFlow,
+
+    /// <summary>
+    /// Minimum cost flow in networks.
+    /// Use for: supply chain distribution, logistics cost optimization.
+    /// </summary>
+    [Description("Solve minimum cost flow in networks. USE THIS for transshipment, inventory, or supply chain cost optimization. Examples: minimum cost distribution, logistics optimization, inventory management, supply chain network")]
+    MinCostFlow,
+
+    /// <summary>
+    /// Shapley Value (COOP-10)
+    /// Use for: Computing each player's expected marginal contribution
+    /// </summary>
+    [Description("Shapley Value calculation. USE THIS for cooperative game theory: computing each player's expected marginal contribution when players form coalitions")]
+    ShapleyValue,
+
+    /// <summary>
+    /// Banzhaf Power Index (COOP-11)
+    /// Use for: Measuring voting power in weighted voting games
+    /// </summary>
+    [Description("Banzhaf Power Index calculation. USE THIS for EU Council voting power, shareholder power analysis, or weighted voting game analysis")]
+    BanzhafIndex
+}
