@@ -1,4 +1,4 @@
-namespace EVBERO.Services;
+namespace LP.Services;
 
 /// <summary>
 /// Configuration for CP-SAT solver threading.

@@ -1,4 +1,4 @@
-namespace EVBERO.Tools;
+namespace LP.Tools;
 
 /// <summary>
 /// Sigma is the covariance matrix, indexed the same way as AssetNames, and Mu maps asset names to

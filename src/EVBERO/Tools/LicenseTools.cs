@@ -3,17 +3,18 @@ using System.Text;
 using ModelContextProtocol.Server;
 using OrtoolsMcpServer.Licensing;
 
-namespace EVBERO.Tools;
+namespace LP.Tools;
 
 /// <summary>
 /// MCP tools for license management and status reporting
 /// </summary>
+[McpServerToolType]
 public static class LicenseTools
 {
     [McpServerTool, Description("🔐 Get comprehensive license status information including validity, heartbeat status, machine fingerprint, and license details")]
     public static Task<string> or_GetLicenseStatus(
         LicenseService licenseService,
-        WindowsFingerprintService fingerprintService,
+        FingerprintService fingerprintService,
         CancellationToken cancellationToken = default)
     {
         try
@@ -106,7 +107,7 @@ public static class LicenseTools
 
     [McpServerTool, Description("🖨️ Get detailed hardware fingerprint information for this machine. Useful for license troubleshooting and machine identification.")]
     public static Task<string> or_GetHardwareFingerprint(
-        WindowsFingerprintService fingerprintService,
+        FingerprintService fingerprintService,
         CancellationToken cancellationToken = default)
     {
         try
@@ -193,7 +194,7 @@ public static class LicenseTools
     [McpServerTool, Description("🔍 Validate a specific license key against Keygen servers without changing the current active license. Useful for testing license keys.")]
     public static async Task<string> or_ValidateLicenseKey(
         KeygenClient keygenClient,
-        WindowsFingerprintService fingerprintService,
+        FingerprintService fingerprintService,
         [Description("The license key to validate")] string licenseKey,
         CancellationToken cancellationToken = default)
     {

@@ -12,6 +12,8 @@ public class KeygenClient
   private readonly string _accountSlug;
   private readonly string _productId;
   private readonly string _policyId;
+  private readonly string _accountUrl;
+  private readonly string? _productToken;
   private readonly RestClient _client;
   private readonly ILogger<KeygenClient> _logger;
 
@@ -24,8 +26,10 @@ public class KeygenClient
     _accountSlug = keygenConfig.AccountSlug;
     _productId = keygenConfig.ProductId;
     _policyId = keygenConfig.PolicyId;
+    _accountUrl = keygenConfig.AccountUrl;
+    _productToken = keygenConfig.ProductToken;
 
-    _client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}");
+    _client = new RestClient(_accountUrl);
     _client.AddDefaultHeader("Accept", "application/vnd.api+json");
     _client.AddDefaultHeader("Content-Type", "application/vnd.api+json");
 
@@ -134,7 +138,7 @@ public class KeygenClient
       _logger.LogInformation("Activating device for license: {LicenseId}", licenseId);
 
       // Use v1 API with accounts path
-      var v1Client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+      var v1Client = new RestClient(_accountUrl);
       v1Client.AddDefaultHeader("Accept", "application/vnd.api+json");
       v1Client.AddDefaultHeader("Content-Type", "application/vnd.api+json");
 
@@ -263,7 +267,7 @@ public class KeygenClient
   private async Task<ActivationResponse> GetExistingMachineAsync(string licenseId, string licenseKey, string fingerprint)
   {
     // Use the v1 API with accounts path to get machines for this license
-    var v1Client = new RestClient("https://api.keygen.sh/v1/accounts/" + _accountSlug + "/");
+    var v1Client = new RestClient(_accountUrl);
     v1Client.AddDefaultHeader("Accept", "application/vnd.api+json");
 
     var request = new RestRequest($"licenses/{licenseId}/machines", Method.Get);
@@ -320,7 +324,7 @@ public class KeygenClient
       _logger.LogInformation("Deactivating machine: {MachineId}", machineId);
 
       // Use v1 API for machine operations
-      var v1Client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+      var v1Client = new RestClient(_accountUrl);
       v1Client.AddDefaultHeader("Accept", "application/vnd.api+json");
 
       var request = new RestRequest($"machines/{machineId}", Method.Delete);
@@ -360,7 +364,7 @@ public class KeygenClient
       _logger.LogDebug("Sending heartbeat for machine: {MachineId}", machineId);
 
       // Use v1 API for machine operations (same as other machine endpoints)
-      var v1Client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+      var v1Client = new RestClient(_accountUrl);
       v1Client.AddDefaultHeader("Accept", "application/vnd.api+json");
 
       var request = new RestRequest($"machines/{machineId}/actions/ping", Method.Post);
@@ -602,8 +606,7 @@ public class KeygenClient
       var request = new RestRequest("licenses/actions/validate-key", Method.Post);
 
       // Add product token authentication
-      var keygenConfig = new KeygenConfig();
-      request.AddHeader("Authorization", $"Bearer {keygenConfig.ProductToken}");
+      request.AddHeader("Authorization", $"Bearer {_productToken}");
 
       // Simple request body with only the key
       var requestBody = new
@@ -692,7 +695,7 @@ public class KeygenClient
     {
       _logger.LogDebug("Getting machine ID for fingerprint: {Fingerprint}...", fingerprint[..8]);
 
-      var v1Client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+      var v1Client = new RestClient(_accountUrl);
       v1Client.AddDefaultHeader("Accept", "application/vnd.api+json");
       v1Client.AddDefaultHeader("Content-Type", "application/vnd.api+json");
 

@@ -642,8 +642,8 @@ public class LicenseService : BackgroundService
         // visible to the current one. On non-Windows platforms, User and Machine targets have no
         // effect.
         Environment.SetEnvironmentVariable("ORTOOLS_LICENSE_KEY", licenseKey, target);
-        Console.WriteLine($"✅ License key set in {target} environment variables");
-        Console.WriteLine("📝 Please restart Claude Desktop or your MCP client to pick up the new environment variable");
+        Console.Error.WriteLine($"✅ License key set in {target} environment variables");
+        Console.Error.WriteLine("📝 Please restart Claude Desktop or your MCP client to pick up the new environment variable");
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace EVBERO.Models.Packing;
+namespace LP.Models.Packing;
 
 /// <summary>
 /// Greedy heuristic polygon placement with overlap detection

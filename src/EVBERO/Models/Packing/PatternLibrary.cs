@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace EVBERO.Models.Packing;
+namespace LP.Models.Packing;
 
 /// <summary>
 /// Pre-tuned placement patterns for common cases

@@ -1,8 +1,8 @@
-using EVBERO.Models.Packing;
+using LP.Models.Packing;
 using Google.OrTools.Sat;
 using Microsoft.Extensions.Logging;
 
-namespace EVBERO.Services.Specialized;
+namespace LP.Services.Specialized;
 
 /// <summary>
 /// No-Fit Polygon Packing Solver using Google OR-Tools CP-SAT.

@@ -1,9 +1,9 @@
 using Google.OrTools.ConstraintSolver;
 using Google.Protobuf.WellKnownTypes;
-using EVBERO.Models.Routing;
+using LP.Models.Routing;
 using Microsoft.Extensions.Logging;
 
-namespace EVBERO.Services.Specialized;
+namespace LP.Services.Specialized;
 
 /// <summary>
 /// Service for solving Vehicle Routing Problems (VRP) using Google OR-Tools Routing.

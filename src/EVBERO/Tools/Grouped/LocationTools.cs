@@ -1,10 +1,10 @@
 using System.ComponentModel;
 using System.Text.Json;
-using EVBERO.Models.Location;
+using LP.Models.Location;
 using ModelContextProtocol.Server;
-using EVBERO.Services;
+using LP.Services;
 
-namespace EVBERO.Tools.Grouped;
+namespace LP.Tools.Grouped;
 
 /// <summary>
 /// MCP tool wrapper for Google Maps Location services.

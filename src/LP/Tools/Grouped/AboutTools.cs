@@ -346,6 +346,8 @@ Example: action='set_license_key', paramsJson='{""licenseKey"":""YOUR-KEY"",""ta
         }
     }
 
+    private static readonly System.Text.Json.JsonSerializerOptions ParamsJsonOptions = new() { PropertyNameCaseInsensitive = true };
+
     private class ValidateLicenseKeyParams
     {
         public string LicenseKey { get; set; } = string.Empty;
@@ -362,10 +364,8 @@ Example: action='set_license_key', paramsJson='{""licenseKey"":""YOUR-KEY"",""ta
                 return "❌ Missing required parameter. Use: paramsJson='{\"licenseKey\":\"YOUR-KEY\"}'";
             }
 
-            // JsonSerializer defaults are case-sensitive, so the camelCase "licenseKey" shown in
-            // the usage text does not bind to LicenseKey; it stays empty and the empty-key message
-            // below is returned.
-            var parameters = System.Text.Json.JsonSerializer.Deserialize<ValidateLicenseKeyParams>(paramsJson);
+            // Names bind case-insensitively, so the camelCase "licenseKey" of the usage text binds.
+            var parameters = System.Text.Json.JsonSerializer.Deserialize<ValidateLicenseKeyParams>(paramsJson, ParamsJsonOptions);
             if (parameters == null || string.IsNullOrEmpty(parameters.LicenseKey))
             {
                 return "❌ License key cannot be empty. Use: paramsJson='{\"licenseKey\":\"YOUR-KEY\"}'";
@@ -473,9 +473,8 @@ Example: action='set_license_key', paramsJson='{""licenseKey"":""YOUR-KEY"",""ta
                 return "❌ Missing required parameter. Use: paramsJson='{\"licenseKey\":\"YOUR-KEY\"}'";
             }
 
-            // Same case-sensitive binding as above: "licenseKey" and "target" only bind when
-            // written as "LicenseKey" and "Target", otherwise the key is empty and Target is null.
-            var parameters = System.Text.Json.JsonSerializer.Deserialize<SetLicenseKeyParams>(paramsJson);
+            // Same case-insensitive binding as above for "licenseKey" and "target".
+            var parameters = System.Text.Json.JsonSerializer.Deserialize<SetLicenseKeyParams>(paramsJson, ParamsJsonOptions);
             if (parameters == null || string.IsNullOrEmpty(parameters.LicenseKey))
             {
                 return "❌ License key cannot be empty.";
