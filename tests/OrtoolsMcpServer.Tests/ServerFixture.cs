@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Pipelines;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -13,8 +14,8 @@ namespace OrtoolsMcpServer.Tests;
 
 /// <summary>
 /// The server as Program wires it, reached by an MCP client over in-memory pipes, with the licence
-/// server stand-in on a loopback port. The licence check itself is never passed: the tools are
-/// called behind it.
+/// server stand-in and the Maps replacement on a loopback port. The licence check itself is never
+/// passed: the tools are called behind it.
 /// </summary>
 public sealed class ServerFixture : IAsyncLifetime
 {
@@ -32,10 +33,14 @@ public sealed class ServerFixture : IAsyncLifetime
         stubBuilder.Logging.ClearProviders();
         _stubs = stubBuilder.Build();
         _stubs.MapKeygenStandIn();
+        _stubs.MapMapsStandIn();
         await _stubs.StartAsync();
         StubUrl = _stubs.Urls.First();
         Environment.SetEnvironmentVariable("KEYGEN_API_URL", StubUrl);
         Environment.SetEnvironmentVariable("KEYGEN_ACCOUNT", "local");
+        Environment.SetEnvironmentVariable("GOOGLE_MAPS_BASE_URL", StubUrl + "/maps/api");
+        Environment.SetEnvironmentVariable("GOOGLE_MAPS_API_KEY", null);
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
         var clientToServer = new Pipe();
         var serverToClient = new Pipe();

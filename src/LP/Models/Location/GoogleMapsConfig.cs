@@ -13,6 +13,16 @@ public static class GoogleMapsConfig
     public const string RoutesBaseUrl = "https://routes.googleapis.com/v1";
 
     /// <summary>
+    /// The Maps web services base URL: GOOGLE_MAPS_BASE_URL when set (e.g. a local replacement),
+    /// else BaseUrl.
+    /// </summary>
+    public static string GetBaseUrl()
+    {
+        var url = Environment.GetEnvironmentVariable("GOOGLE_MAPS_BASE_URL");
+        return string.IsNullOrWhiteSpace(url) ? BaseUrl : url.Trim().TrimEnd('/');
+    }
+
+    /// <summary>
     /// Load API key from environment variable
     /// Set GOOGLE_MAPS_API_KEY environment variable to your API key
     /// </summary>
