@@ -45,6 +45,12 @@ public static class Program
         services.AddSingleton<IAssignmentSolverService, AssignmentSolverService>();
         services.AddSingleton<IMixedIntegerSolverService, MixedIntegerSolverService>();
         services.AddSingleton<IRoutingSolverService, RoutingSolverService>();
+        services.AddSingleton<IConstraintSolverService, ConstraintSolverService>();
+        services.AddSingleton<ISchedulingSolverService, SchedulingSolverService>();
+        services.AddSingleton<IPackingSolverService, PackingSolverService>();
+        services.AddSingleton<INetworkFlowSolverService, NetworkFlowSolverService>();
+        services.AddSingleton<IPolygonPackingSolverService, PolygonPackingSolverService>();
+        services.AddSingleton<IGameTheorySolverService, GameTheorySolverService>();
 
         return services.AddMcpServer().WithToolsFromAssembly();
     }

@@ -79,7 +79,7 @@ public static class SolverConfig
     /// Get effective workers for a request
     /// Returns NumWorkers if not specified in request
     /// </summary>
-    public static int GetEffectiveWorkers(int? requestedWorkers)
+    public static int GetEffectiveWorkers(int? requestedWorkers = null)
     {
         // Zero or a negative count means "no preference" and falls back to the service setting,
         // not to 1 worker.

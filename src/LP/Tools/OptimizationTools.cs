@@ -1663,7 +1663,7 @@ Returns normalized power index for each player (sums to 1).")]
         sb.AppendLine($"=== Network Flow Solution ===");
         sb.AppendLine($"Status: {solution.Status}");
 
-        if (solution.Status == NetworkFlowStatus.Optimal)
+        if (solution.Status == FlowStatus.Optimal)
         {
             if (solution.MaxFlow > 0)
                 sb.AppendLine($"Maximum Flow: {solution.MaxFlow}");
@@ -1809,7 +1809,7 @@ Returns normalized power index for each player (sums to 1).")]
         sb.AppendLine($"=== 🗳️ Banzhaf Power Index ===");
         sb.AppendLine($"Status: {result.Status}");
 
-        if (result.Status == GameTheoryStatus.Success)
+        if (result.Status == ShapleyStatus.Success)
         {
             sb.AppendLine($"Total Swing Votes: {result.TotalSwings}");
 

@@ -8,6 +8,30 @@ namespace LP.Models.Constraint;
 /// <summary>
 /// Constraint Programming problem definition
 /// </summary>
+public class ConstraintProblem
+{
+    public CpVariable[] Variables { get; set; } = [];
+    public CpConstraint[] Constraints { get; set; } = [];
+    public CpObjective? Objective { get; set; }
+    public CpSolverOptions Options { get; set; } = new();
+}
+
+/// <summary>
+/// A CP variable. An empty Domain means LowerBound..UpperBound; two values on a variable that is
+/// not Discrete are a range; any other Domain lists the allowed values.
+/// </summary>
+public class CpVariable
+{
+    public string Name { get; set; } = string.Empty;
+    public CpVariableType Type { get; set; }
+    public long LowerBound { get; set; }
+    public long UpperBound { get; set; }
+    public long[] Domain { get; set; } = [];
+}
+
+/// <summary>
+/// A single constraint over the problem's variables
+/// </summary>
 public class CpConstraint
 {
     public CpConstraintType Type { get; set; }

@@ -82,17 +82,6 @@ namespace LP.Models.Packing
         public bool Use3DPacking { get; set; } // Use 3D vs simplified volume-only
     }
 
-    public enum PackingStrategy
-    {
-        FirstFit,
-        BestFit,
-        WorstFit,
-        NextFit,
-        FirstFitDecreasing,
-        BestFitDecreasing,
-        ConstraintProgramming
-    }
-
     /// <summary>
     /// Packing solution result
     /// </summary>
@@ -237,32 +226,6 @@ namespace LP.Models.Packing
             if (Objective == PolygonPackingObjective.CheckFeasibility && !FixedBoxSize.HasValue)
                 throw new InvalidOperationException("FixedBoxSize is required when Objective=CheckFeasibility.");
         }
-    }
-        
-    /// <summary>
-    /// Collision detection methods.
-    /// </summary>
-    public enum CollisionMethod
-    {
-        /// <summary>
-        /// No-Fit Polygon method.
-        /// </summary>
-        NoFitPolygon,
-        
-        /// <summary>
-        /// Signed Distance Function with gradient descent.
-        /// </summary>
-        SignedDistanceGradient,
-        
-        /// <summary>
-        /// True polygon SAT-based collision detection.
-        /// </summary>
-        TruePolygon,
-        
-        /// <summary>
-        /// Hybrid approach: SAT + NFP + SDF.
-        /// </summary>
-        HybridCollision
     }
     
     #endregion

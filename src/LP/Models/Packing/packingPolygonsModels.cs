@@ -99,44 +99,6 @@ namespace LP.Models.Packing
     }
     
     /// <summary>
-    /// Optimization objective for polygon packing.
-    /// </summary>
-    public enum PolygonPackingObjective
-    {
-        /// <summary>
-        /// Minimize square box side length (default).
-        /// </summary>
-        MinimizeSquareSide,
-        
-        /// <summary>
-        /// Check feasibility: can all N polygons fit in given box size?
-        /// </summary>
-        CheckFeasibility,
-        
-        /// <summary>
-        /// Minimize rectangular box width only.
-        /// </summary>
-        MinimizeWidth,
-        
-        /// <summary>
-        /// Minimize rectangular box height only.
-        /// </summary>
-        MinimizeHeight
-    }
-    
-    /// <summary>
-    /// Solver status for polygon packing.
-    /// </summary>
-    public enum PolygonPackingStatus
-    {
-        Optimal,
-        Feasible,
-        Infeasible,
-        Unknown,
-        Error
-    }
-    
-    /// <summary>
     /// Batch polygon-packing problem: the same polygon packed for each N from StartN to MaxN.
     /// </summary>
     public class PolygonPacker2DProblem

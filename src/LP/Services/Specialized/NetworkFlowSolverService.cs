@@ -241,7 +241,7 @@ public class NetworkFlowSolverService(ILogger<NetworkFlowSolverService> logger) 
 
         // Algorithm recommendations
         analysis.AppendLine("\n💡 Algorithm Recommendations:");
-        if (problem.Type == NetworkFlowType.MaxFlow)
+        if (problem.Type == FlowProblemType.MaxFlow)
         {
             analysis.AppendLine("  • Push-relabel or Ford-Fulkerson algorithms");
         }

@@ -1,6 +1,7 @@
 using Google.OrTools.Sat;
 using LP.Models.Scheduling;
 using LP.Scheduling;
+using SchedulingSolution = LP.Models.Scheduling.SchedulingSolution;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 

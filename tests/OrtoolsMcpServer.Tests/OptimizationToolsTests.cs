@@ -1,0 +1,242 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace OrtoolsMcpServer.Tests;
+
+[Collection("server")]
+public class OptimizationToolsTests(ServerFixture server)
+{
+    private Task<string> Solve(string tool, string json, string argument = "problem") =>
+        server.CallAsync(tool, new() { [argument] = JsonSerializer.Deserialize<JsonElement>(json) });
+
+    private Task<string> Sample(string problemType) =>
+        server.CallAsync("create_sample_optimization_problem", new() { ["problemType"] = problemType });
+
+    private static Dictionary<string, long> Values(string solution) =>
+        Regex.Matches(solution, @"^  (\w+) = (-?\d+)", RegexOptions.Multiline).ToDictionary(m => m.Groups[1].Value, m => long.Parse(m.Groups[2].Value));
+
+    [Fact]
+    public async Task ConstraintProblemPlacesNonAttackingQueens()
+    {
+        // Rows all different, and so are both diagonals (up = row + column, down = row - column).
+        const int n = 6;
+        var columns = Enumerable.Range(0, n).ToArray();
+        var problem = JsonSerializer.Serialize(new
+        {
+            variables = columns.Select(i => new { name = $"q{i}", lowerBound = 0L, upperBound = n - 1L })
+                .Concat(columns.Select(i => new { name = $"up{i}", lowerBound = 0L, upperBound = 2L * n }))
+                .Concat(columns.Select(i => new { name = $"down{i}", lowerBound = -n - 1L, upperBound = n + 1L })),
+            constraints = new[] { "q", "up", "down" }.Select(group => (object)new { type = "AllDifferent", variableNames = columns.Select(i => $"{group}{i}") })
+                .Concat(columns.Select(i => new { type = "LinearConstraint", coefficients = new Dictionary<string, long> { [$"q{i}"] = 1, [$"up{i}"] = -1 }, @operator = "Equal", target = (long)-i }))
+                .Concat(columns.Select(i => new { type = "LinearConstraint", coefficients = new Dictionary<string, long> { [$"q{i}"] = 1, [$"down{i}"] = -1 }, @operator = "Equal", target = (long)i }))
+        });
+
+        var values = Values(await Solve("solve_constraint_problem", problem));
+        var queens = columns.Select(i => values[$"q{i}"]).ToArray();
+        for (int i = 0; i < n; i++)
+            for (int j = i + 1; j < n; j++)
+                Assert.True(queens[i] != queens[j] && Math.Abs(queens[i] - queens[j]) != j - i, $"queens {i} and {j} attack");
+    }
+
+    [Fact]
+    public async Task ConstraintProblemSolvesASudokuAndReportsInfeasibility()
+    {
+        var cells = from r in Enumerable.Range(0, 4) from c in Enumerable.Range(0, 4) select $"c{r}{c}";
+        var groups = Enumerable.Range(0, 4).Select(r => Enumerable.Range(0, 4).Select(c => $"c{r}{c}"))
+            .Concat(Enumerable.Range(0, 4).Select(c => Enumerable.Range(0, 4).Select(r => $"c{r}{c}")))
+            .Concat(new[] { (0, 0), (0, 2), (2, 0), (2, 2) }.Select(b => new[] { $"c{b.Item1}{b.Item2}", $"c{b.Item1}{b.Item2 + 1}", $"c{b.Item1 + 1}{b.Item2}", $"c{b.Item1 + 1}{b.Item2 + 1}" }.AsEnumerable()));
+        var givens = new Dictionary<string, int> { ["c00"] = 1, ["c11"] = 3, ["c22"] = 2, ["c33"] = 4 };
+        var problem = JsonSerializer.Serialize(new
+        {
+            variables = cells.Select(name => new { name, type = "Integer", domain = new[] { 1, 4 } }),
+            constraints = groups.Select(group => (object)new { type = "AllDifferent", variableNames = group })
+                .Concat(givens.Select(given => new { type = "LinearConstraint", coefficients = new Dictionary<string, long> { [given.Key] = 1 }, @operator = "Equal", target = given.Value }))
+        });
+
+        var grid = Values(await Solve("solve_constraint_problem", problem));
+        Assert.Equal(16, grid.Count);
+        Assert.All(givens, given => Assert.Equal(given.Value, grid[given.Key]));
+        Assert.All(groups, group => Assert.Equal(new long[] { 1, 2, 3, 4 }, group.Select(cell => grid[cell]).Order()));
+
+        var infeasible = await Solve("solve_constraint_problem",
+            """{"variables":[{"name":"x","upperBound":3},{"name":"y","upperBound":3}],"constraints":[{"type":"LinearConstraint","coefficients":{"x":1,"y":1},"operator":"Equal","target":10}]}""");
+        Assert.Contains("Status: Infeasible", infeasible);
+    }
+
+    [Fact]
+    public async Task AssignmentFindsTheCheapestMatching()
+    {
+        var result = await Solve("solve_assignment",
+            """{"costMatrix":[[4,1,3],[2,0,5],[3,2,2]],"numWorkers":3,"numTasks":3,"workerNames":["Ann","Ben","Cy"],"taskNames":["T1","T2","T3"]}""");
+
+        Assert.Contains("Total Cost: 5", result);
+        Assert.Contains("Ann → T2 (cost: 1)", result);
+        Assert.Contains("Ben → T1 (cost: 2)", result);
+        Assert.Contains("Cy → T3 (cost: 2)", result);
+    }
+
+    [Fact]
+    public async Task JobShopMinimisesTheMakespan()
+    {
+        var result = await Solve("solve_job_shop", await Sample("JobShopScheduling"));
+
+        Assert.Contains("Status: Optimal", result);
+        Assert.Contains("Makespan: 10", result);
+        Assert.Contains("j1_t3: Machine machine3, Time [8-10]", result);
+    }
+
+    [Fact]
+    public async Task BinPackingAndKnapsackUseTheCapacities()
+    {
+        var bins = await Solve("solve_bin_packing",
+            """{"items":[{"id":"a","weight":6},{"id":"b","weight":5},{"id":"c","weight":4},{"id":"d","weight":3},{"id":"e","weight":2}],"bins":[{"id":"b1","capacity":10},{"id":"b2","capacity":10},{"id":"b3","capacity":10}],"constraints":{"enforceVolumeLimits":false}}""");
+        Assert.Contains("Bins Used: 2", bins);
+
+        var knapsack = await Solve("solve_knapsack",
+            """{"items":[{"id":"w5","name":"w5","weight":5,"value":10},{"id":"w4","name":"w4","weight":4,"value":40},{"id":"w6","name":"w6","weight":6,"value":30},{"id":"w3","name":"w3","weight":3,"value":50}],"bins":[{"id":"sack","capacity":10}]}""");
+        Assert.Contains("Total Value: 90", knapsack);
+        Assert.Contains("✓ w4", knapsack);
+        Assert.Contains("✓ w3", knapsack);
+    }
+
+    [Fact]
+    public async Task VehicleRoutingHonoursCapacitiesTimeWindowsAndDepots()
+    {
+        // A and B do not fit one vehicle; C's window can only be met from depot D2.
+        var result = await Solve("solve_vehicle_routing", """
+            {"locations":[{"id":"D1","isDepot":true},{"id":"D2","isDepot":true},{"id":"A","demand":10},{"id":"B","demand":10},{"id":"C","demand":5,"timeWindow":{"earliestTime":0,"latestTime":12}}],
+             "vehicles":[{"id":"V1","capacity":15,"startLocationId":"D1","endLocationId":"D1"},{"id":"V2","capacity":15,"startLocationId":"D2","endLocationId":"D2"}],
+             "distanceMatrix":[[0,100,10,10,20],[100,0,90,90,10],[10,90,0,20,8],[10,90,20,0,8],[20,10,8,8,0]],
+             "options":{"timeLimit":1}}
+            """);
+
+        Assert.Contains("Vehicles Used: 2", result);
+        Assert.Matches(@"Route: D2 → C → [AB] → D2", result);
+        Assert.Matches(@"Route: D1 → [AB] → D1", result);
+        Assert.DoesNotMatch(@"Load: (1[6-9]|[2-9]\d)", result);
+    }
+
+    [Fact]
+    public async Task VehicleRoutingExplainsAnOverloadedFleet()
+    {
+        var result = await Solve("solve_vehicle_routing",
+            """{"locations":[{"id":"D","isDepot":true},{"id":"A","demand":20},{"id":"B","demand":20}],"vehicles":[{"id":"V1","capacity":15,"startLocationId":"D","endLocationId":"D"}],"distanceMatrix":[[0,10,10],[10,0,20],[10,20,0]],"options":{"verboseErrors":true}}""");
+
+        Assert.Contains("❌ Problem could not be solved", result);
+        Assert.Contains("Total demand (40) exceeds total capacity (15)", result);
+    }
+
+    [Fact]
+    public async Task TspFindsTheShortestTour()
+    {
+        var result = await Solve("solve_tsp",
+            """{"locations":[{"id":"A","isDepot":true},{"id":"B"},{"id":"C"},{"id":"D"}],"distanceMatrix":[[0,1,10,1],[1,0,1,10],[10,1,0,1],[1,10,1,0]]}""");
+
+        Assert.Contains("Total Distance: 4", result);
+        Assert.Matches(@"Route: A → (B → C → D|D → C → B) → A", result);
+    }
+
+    [Fact]
+    public async Task NetworkFlowsAreComputed()
+    {
+        var maxFlow = await Solve("solve_max_flow", """
+            {"type":"MaxFlow","nodes":[{"id":"s","supply":1},{"id":"a"},{"id":"b"},{"id":"t","supply":-1}],
+             "arcs":[{"id":"sa","fromNodeId":"s","toNodeId":"a","capacity":4},{"id":"sb","fromNodeId":"s","toNodeId":"b","capacity":2},
+                     {"id":"ab","fromNodeId":"a","toNodeId":"b","capacity":2},{"id":"at","fromNodeId":"a","toNodeId":"t","capacity":3},{"id":"bt","fromNodeId":"b","toNodeId":"t","capacity":5}]}
+            """);
+        Assert.Contains("Maximum Flow: 6", maxFlow);
+
+        var minCost = await Solve("solve_min_cost_flow", """
+            {"type":"MinCostFlow","nodes":[{"id":"s","supply":5},{"id":"m"},{"id":"t","supply":-5}],
+             "arcs":[{"id":"direct","fromNodeId":"s","toNodeId":"t","capacity":3,"unitCost":4},{"id":"sm","fromNodeId":"s","toNodeId":"m","capacity":10,"unitCost":1},{"id":"mt","fromNodeId":"m","toNodeId":"t","capacity":10,"unitCost":2}]}
+            """);
+        Assert.Contains("Total Cost: 15.00", minCost);
+        Assert.Contains("sm: 5", minCost);
+    }
+
+    [Fact]
+    public async Task PolygonPackingPlacesEveryCopy()
+    {
+        var result = await Solve("solve_polygon_packing", await Sample("PolygonPacking"));
+
+        Assert.Matches("Status: (Optimal|Feasible)", result);
+        Assert.Contains("Polygon Placements (5 items)", result);
+    }
+
+    [Fact]
+    public async Task PolygonPacker2DWritesTheCsv()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"packer-{Guid.NewGuid():N}.csv");
+        var result = await Solve("solve_polygon_packer2_d", JsonSerializer.Serialize(new
+        {
+            polygon = new[] { new[] { 0.0, 0 }, new[] { 1.0, 0 }, new[] { 1.0, 1 }, new[] { 0.0, 1 } },
+            startN = 1, maxN = 3, allowedRotations = new[] { 0 }, useDynamicTimeAllocation = false,
+            timeLimitPerN = 2, smallNTimeMultiplier = 1, outputPath = path
+        }));
+
+        Assert.Contains("Solved: 3", result);
+        var csv = File.ReadAllLines(path);
+        File.Delete(path);
+        Assert.Equal("id,x,y,deg", csv[0]);
+        Assert.Equal(new[] { "001_0", "002_0", "002_1", "003_0", "003_1", "003_2" }, csv.Skip(1).Select(line => line.Split(',')[0]));
+    }
+
+    [Fact]
+    public async Task ShapleyValuesByEnumerationAndByMonteCarlo()
+    {
+        const string game = """{"players":["A","B","C"],"coalitionValues":{"A":10,"B":20,"C":30,"A,B":40,"A,C":50,"B,C":60,"A,B,C":90}""";
+
+        var exact = await Solve("compute_shapley_values", game + "}", "game");
+        Assert.Contains("Method: ExactEnumeration", exact);
+        Assert.Contains("A: 20.0000", exact);
+        Assert.Contains("B: 30.0000", exact);
+        Assert.Contains("C: 40.0000", exact);
+
+        var sampled = await Solve("compute_shapley_values", game + """, "method": "MonteCarlo", "monteCarloSamples": 4000, "randomSeed": 7}""", "game");
+        Assert.Contains("Method: MonteCarlo", sampled);
+        Assert.Contains("95% Confidence Intervals", sampled);
+        var a = double.Parse(Regex.Match(sampled, @"  A: ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(a, 18.5, 21.5);
+    }
+
+    [Fact]
+    public async Task BanzhafIndexCountsSwingVotes()
+    {
+        // Quota 3 of weights 2, 1, 1: A swings in all three winning coalitions, B and C in one each.
+        var result = await Solve("compute_banzhaf_index", """{"players":["A","B","C"],"weights":{"A":2,"B":1,"C":1},"quota":3}""", "request");
+
+        Assert.Contains("Total Swing Votes: 5", result);
+        Assert.Contains("A: 60.00 % (swings: 3)", result);
+        Assert.Contains("B: 20.00 % (swings: 1)", result);
+    }
+
+    [Fact]
+    public async Task LpAndQpToolsSolveAnalyseAndValidate()
+    {
+        var lp = await server.CallAsync("create_sample_problem", new() { ["problemType"] = "ProductionPlanning" });
+        var qp = await server.CallAsync("create_sample_qp_problem", new() { ["problemType"] = "DiagonalPortfolioOptimization" });
+
+        var solved = await Solve("solve_lp", lp);
+        Assert.Contains("Objective Value: 160.000000", solved);
+        Assert.Contains("x1 = 40.000000", solved);
+        Assert.Contains("Variables: 2", await Solve("analyze_lp", lp));
+        Assert.Contains("No critical issues found", await Solve("validate_lp_problem", lp));
+        Assert.Contains("Status: Optimal", await Solve("solve_qp", qp));
+        Assert.Contains("Variables: 4", await Solve("analyze_qp", qp));
+        Assert.Contains("No critical issues found", await Solve("validate_qp_problem", qp));
+    }
+
+    [Fact]
+    public async Task InvalidAndInfeasibleLpsGetTheToolsMessages()
+    {
+        var invalid = await Solve("validate_lp_problem", """{"variables":[],"objective":{"type":"Maximize","coefficients":{"x":1}},"constraints":[]}""");
+        Assert.Contains("No variables defined", invalid);
+        Assert.Contains("Objective references undefined variable: x", invalid);
+
+        var infeasible = await Solve("solve_lp", """
+            {"variables":[{"name":"x","lowerBound":0,"upperBound":10}],"objective":{"type":"Maximize","coefficients":{"x":1}},
+             "constraints":[{"name":"a","coefficients":{"x":1},"operator":"LessThanOrEqual","rightHandSide":1},{"name":"b","coefficients":{"x":1},"operator":"GreaterThanOrEqual","rightHandSide":2}]}
+            """);
+        Assert.Contains("Status: Infeasible", infeasible);
+    }
+}
