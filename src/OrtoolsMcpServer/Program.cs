@@ -1,4 +1,5 @@
 using LP.Services;
+using LP.Services.MonteCarlo;
 using LP.Services.Specialized;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -51,6 +52,9 @@ public static class Program
         services.AddSingleton<INetworkFlowSolverService, NetworkFlowSolverService>();
         services.AddSingleton<IPolygonPackingSolverService, PolygonPackingSolverService>();
         services.AddSingleton<IGameTheorySolverService, GameTheorySolverService>();
+        services.AddSingleton<IMonteCarloEngine, MonteCarloEngine>();
+        // ConfigureSimulation changes the engine's settings, so every call gets its own engine.
+        services.AddTransient<IRGMMonteCarloEngine, RGMMonteCarloEngine>();
 
         return services.AddMcpServer().WithToolsFromAssembly();
     }

@@ -62,3 +62,35 @@ public class SolverOptions
     public bool ComputeDuals { get; set; } = true;
     public bool Presolve { get; set; } = true;
 }
+
+/// <summary>
+/// Quadratic problem with a full covariance matrix (portfolio optimisation)
+/// </summary>
+public class FullMatrixQpProblem
+{
+    public Variable[] Variables { get; set; } = [];
+    public LpConstraint[] Constraints { get; set; } = [];
+    public FullQuadraticObjective Objective { get; set; } = new();
+    public QuadraticSolverOptions SolverOptions { get; set; } = new();
+}
+
+/// <summary>
+/// Objective with a full covariance matrix; clients send it as CovarianceMatrixJagged.
+/// </summary>
+public class FullQuadraticObjective : QuadraticObjective
+{
+    [System.Text.Json.Serialization.JsonIgnore]
+    public double[,]? CovarianceMatrix { get; set; }
+    public double[][]? CovarianceMatrixJagged { get; set; }
+    public Dictionary<string, double> ExpectedReturns { get; set; } = new();
+    public string[] AssetNames { get; set; } = [];
+    public double? TargetReturn { get; set; }
+    public QuadraticProblemType ProblemType { get; set; }
+}
+
+public class QuadraticSolverOptions
+{
+    /// <summary>Auto lets the tool choose the solver.</summary>
+    public QuadraticSolver PreferredSolver { get; set; } = QuadraticSolver.Auto;
+    public bool LongOnly { get; set; } = true;
+}

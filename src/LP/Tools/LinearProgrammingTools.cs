@@ -2,7 +2,6 @@ using ModelContextProtocol.Server;
 using System.ComponentModel;
 using LP.Services;
 using LP.Models;
-using LP.Extensions;
 using LP.Samples;
 
 namespace LP.Tools;
@@ -3215,7 +3214,7 @@ public static class LinearProgrammingTools
             double price = product.CurrentPrice;
             
             // Get optimized price if available
-            if (solution?.VariableValues != null && solution.VariableValues.TryGetValue("price_" + product.Id, out var optimizedPrice))
+            if (solution?.VariableValues != null && solution.VariableValues.TryGetValue("price_" + product.SKU, out var optimizedPrice))
             {
                 price = optimizedPrice;
             }

@@ -9,6 +9,7 @@ namespace LP.Tools;
 /// <summary>
 /// MCP tools for revenue growth management using Monte Carlo simulation
 /// </summary>
+[McpServerToolType]
 public static class RGMMonteCarloTools
 {
     /// <summary>
