@@ -43,6 +43,7 @@ public static class Program
         services.AddHostedService(provider => provider.GetRequiredService<LicenseService>());
 
         services.AddSingleton<ILpSolverService, LpSolverService>();
+        services.AddSingleton<IAnalyticsService, PureAnalyticsService>();
         services.AddSingleton<IAssignmentSolverService, AssignmentSolverService>();
         services.AddSingleton<IMixedIntegerSolverService, MixedIntegerSolverService>();
         services.AddSingleton<IRoutingSolverService, RoutingSolverService>();

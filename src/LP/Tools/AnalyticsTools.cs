@@ -9,6 +9,7 @@ namespace LP.Tools;
 /// <summary>
 /// MCP tools for analytics operations: time series analysis, forecasting, and clustering
 /// </summary>
+[McpServerToolType]
 public static class AnalyticsTools
 {
     [McpServerTool]
