@@ -110,6 +110,11 @@ public class RGMMonteCarloEngine : IRGMMonteCarloEngine
         var weeklyDiscount = Math.Pow(1 + strategy.DiscountRate, 1.0 / 52) - 1;
         var weeklyGrowth = Math.Pow(1 + assumptions.MarketGrowthRate, 1.0 / 52);
         var weeklyVolatility = assumptions.MarketVolatility / Math.Sqrt(52);
+        // Cross effects by index into the portfolio, found once rather than every week.
+        var crossTerms = portfolio.Select((product, i) => product.CrossElasticities
+            .Select(cross => (J: portfolio.FindIndex(p => p.SKU == cross.Key), Elasticity: cross.Value))
+            .Where(cross => cross.J >= 0 && cross.J != i && portfolio[cross.J].CurrentPrice > 0)
+            .ToArray()).ToArray();
 
         var revenues = new double[scenarios];
         var profits = new double[scenarios];
@@ -122,6 +127,7 @@ public class RGMMonteCarloEngine : IRGMMonteCarloEngine
             var elasticity = portfolio.Select(p => p.PriceElasticity * (1 + p.ElasticityUncertainty * normal.Sample())).ToArray();
             // Each competitor follows this scenario's price change or not, after the delay.
             var follows = portfolio.Select(p => p.CompetitorPrices.Keys.ToDictionary(c => c, _ => _randomGenerator.NextDouble() < p.CompetitiveResponseProbability)).ToArray();
+            var followingShare = follows.Select(f => f.Count == 0 ? 0 : f.Count(follow => follow.Value) / (double)f.Count).ToArray();
             double market = 1;
 
             for (int week = 0; week < weeks; week++)
@@ -140,14 +146,11 @@ public class RGMMonteCarloEngine : IRGMMonteCarloEngine
                     // Competitors that follow move their price by the same ratio, which wins back part of the demand effect.
                     if (product.CompetitorPrices.Count > 0 && week >= assumptions.CompetitorResponseDelay)
                     {
-                        var followingShare = follows[i].Count(f => f.Value) / (double)follows[i].Count;
-                        demand *= Math.Pow(1 + followingShare * (relativePrice - 1), -elasticity[i] * CompetitorPriceWeight);
+                        demand *= Math.Pow(1 + followingShare[i] * (relativePrice - 1), -elasticity[i] * CompetitorPriceWeight);
                     }
 
-                    foreach (var (otherSku, crossElasticity) in product.CrossElasticities)
+                    foreach (var (j, crossElasticity) in crossTerms[i])
                     {
-                        var j = portfolio.FindIndex(p => p.SKU == otherSku);
-                        if (j < 0 || j == i || portfolio[j].CurrentPrice <= 0) continue;
                         var effect = Math.Pow(weekPrice[j] / portfolio[j].CurrentPrice, crossElasticity);
                         // A loss to a sibling SKU is cannibalisation; a gain is a halo effect.
                         if ((effect < 1 && assumptions.IncludeCanibalization) || (effect > 1 && assumptions.IncludeHaloEffects))
