@@ -64,6 +64,18 @@ public class OptimizationToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task ConstraintProblemKeepsPointsInTheBoundingBox()
+    {
+        var result = await Solve("solve_constraint_problem", """
+            {"variables":[{"name":"px","upperBound":100},{"name":"py","upperBound":100}],"objective":{"type":"Maximize","coefficients":{"px":1,"py":1}},
+             "constraints":[{"type":"BoundingBox","variableNames":["px","py"],"parameters":{"minX":10,"maxX":20,"minY":30,"maxY":40}}]}
+            """);
+
+        Assert.Contains("Objective Value: 60", result);
+        Assert.Equal(new Dictionary<string, long> { ["px"] = 20, ["py"] = 40 }, Values(result));
+    }
+
+    [Fact]
     public async Task AssignmentFindsTheCheapestMatching()
     {
         var result = await Solve("solve_assignment",
@@ -117,6 +129,18 @@ public class OptimizationToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task VehicleRoutingReportsDistanceWhenMinimisingTime()
+    {
+        var result = await Solve("solve_vehicle_routing", """
+            {"locations":[{"id":"D","isDepot":true},{"id":"A"},{"id":"B"}],"vehicles":[{"id":"V1","capacity":100,"startLocationId":"D","endLocationId":"D"}],
+             "distanceMatrix":[[0,5,6],[5,0,5],[6,5,0]],"timeMatrix":[[0,4,4],[4,0,4],[4,4,0]],"objective":{"goal":"MinimizeTime"},"options":{"timeLimit":1}}
+            """);
+
+        Assert.Contains("Total Distance: 16", result);
+        Assert.Contains("Total Time: 12", result);
+    }
+
+    [Fact]
     public async Task VehicleRoutingExplainsAnOverloadedFleet()
     {
         var result = await Solve("solve_vehicle_routing",
@@ -161,6 +185,19 @@ public class OptimizationToolsTests(ServerFixture server)
 
         Assert.Matches("Status: (Optimal|Feasible)", result);
         Assert.Contains("Polygon Placements (5 items)", result);
+    }
+
+    [Fact]
+    public async Task NoFitPolygonsKeepSquaresApart()
+    {
+        var result = await Solve("solve_polygon_packing",
+            """{"polygon":[[0,0],[1,0],[1,1],[0,1]],"count":2,"allowedRotations":[0],"collisionMethod":"NoFitPolygon","timeLimit":5,"numWorkers":1}""");
+
+        Assert.Contains("Box Size: 2.0000", result);
+        var positions = Regex.Matches(result, @"Position: \(([\d.]+), ([\d.]+)\)")
+            .Select(m => (X: double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), Y: double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture))).ToArray();
+        Assert.Equal(2, positions.Length);
+        Assert.True(Math.Abs(positions[0].X - positions[1].X) >= 0.9999 || Math.Abs(positions[0].Y - positions[1].Y) >= 0.9999, result);
     }
 
     [Fact]
@@ -221,9 +258,26 @@ public class OptimizationToolsTests(ServerFixture server)
         Assert.Contains("x1 = 40.000000", solved);
         Assert.Contains("Variables: 2", await Solve("analyze_lp", lp));
         Assert.Contains("No critical issues found", await Solve("validate_lp_problem", lp));
-        Assert.Contains("Status: Optimal", await Solve("solve_qp", qp));
+        Assert.Contains("Objective Value: 8.000000", await Solve("solve_qp", """
+            {"variables":[{"name":"x","upperBound":10},{"name":"y","upperBound":10}],
+             "objective":{"type":"Maximize","coefficients":{"x":1,"y":2},"quadraticCoefficients":{"x":0.5,"y":1.5}},
+             "constraints":[{"name":"cap","coefficients":{"x":1,"y":1},"operator":"LessThanOrEqual","rightHandSide":4}]}
+            """));
         Assert.Contains("Variables: 4", await Solve("analyze_qp", qp));
         Assert.Contains("No critical issues found", await Solve("validate_qp_problem", qp));
+    }
+
+    [Fact]
+    public async Task MipWithOnlyATimeLimitIsStillSolvedAsAMip()
+    {
+        var result = await Solve("solve_lp", """
+            {"variables":[{"name":"x","type":"Integer","upperBound":100},{"name":"y","type":"Integer","upperBound":100},{"name":"b","type":"Binary","upperBound":1}],
+             "objective":{"type":"Maximize","coefficients":{"x":5,"y":4,"b":3}},
+             "constraints":[{"name":"c1","coefficients":{"x":6,"y":4},"operator":"LessThanOrEqual","rightHandSide":24},{"name":"c2","coefficients":{"x":1,"y":2},"operator":"LessThanOrEqual","rightHandSide":6},
+                            {"name":"c3","coefficients":{"x":1,"b":1},"operator":"LessThanOrEqual","rightHandSide":3.5}],
+             "options":{"timeLimit":10}}
+            """);
+        Assert.Contains("Objective Value: 21.000000", result);
     }
 
     [Fact]

@@ -91,6 +91,20 @@ public class RGMMonteCarloToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task ValidationReportsANegativePriceWithoutSimulatingIt()
+    {
+        var result = Json(await server.CallAsync("validate_rgm_strategy", new()
+        {
+            // A non-integer elasticity: a negative price would simulate to NaN.
+            ["portfolio"] = Json("""[{"sku":"P","currentPrice":10,"baselineDemand":100,"unitCost":6,"priceElasticity":-1.5}]"""),
+            ["strategy"] = Json("""{"proposedPrices":{"P":-1}}"""), ["assumptions"] = Json(Market), ["numberOfScenarios"] = 200
+        }));
+
+        Assert.False(result.GetProperty("validation_status").GetProperty("is_valid").GetBoolean());
+        Assert.Contains("P: price -1.00 must be positive", result.GetProperty("issues").GetProperty("errors").EnumerateArray().Select(e => e.GetString()));
+    }
+
+    [Fact]
     public async Task SamplePortfolioRunsThroughSimulationAndPriceSensitivity()
     {
         var sample = Json(await server.CallAsync("create_sample_rgm_portfolio", new() { ["numberOfProducts"] = 3, ["industry"] = "fmcg" }));

@@ -289,10 +289,10 @@ namespace LP.Services
                     v.Type == VariableType.Integer || v.Type == VariableType.Binary);
 
                 // SCIP is used if any variable is Integer or Binary, and GLOP otherwise.
-                // Options.Solver replaces this choice, while hasIntegerVars still reflects the
-                // variables.
+                // Options.Solver replaces this choice, except that the default "GLOP" on an
+                // integer problem counts as no choice.
                 var solverType = hasIntegerVars ? "SCIP" : "GLOP";
-                if (problem.Options?.Solver != null)
+                if (problem.Options?.Solver != null && !(hasIntegerVars && problem.Options.Solver == "GLOP"))
                 {
                     solverType = problem.Options.Solver;
                 }
@@ -567,8 +567,14 @@ namespace LP.Services
 
         public async Task<LpSolution> SolveQuadraticAsync(QpProblem problem)
         {
-            // This goes through the linear path, so only Objective.Coefficients reach the solver.
-            return await SolveAsync(problem);
+            // This goes through the linear path with the QP's own objective, so only its
+            // Coefficients reach the solver.
+            return await SolveAsync(AsLinearProblem(problem));
+        }
+
+        private static LpProblem AsLinearProblem(QpProblem problem)
+        {
+            return new LpProblem { Variables = problem.Variables, Constraints = problem.Constraints, Options = problem.Options, Objective = problem.Objective };
         }
 
         public Task<string> AnalyzeAsync(LpProblem problem)
@@ -819,7 +825,7 @@ namespace LP.Services
             analysis.AppendLine("=" + new string('=', 60));
 
             // Base analysis is the same as LP
-            var baseLPAnalysis = AnalyzeAsync(problem).Result;
+            var baseLPAnalysis = AnalyzeAsync(AsLinearProblem(problem)).Result;
 
             // Add QP-specific analysis
             analysis.AppendLine($"\n🎯 **Quadratic Programming Specifics:**");

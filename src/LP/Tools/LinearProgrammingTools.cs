@@ -3354,7 +3354,7 @@ public static class LinearProgrammingTools
                     {
                         var premium = ((product.CurrentPrice - price) / price) * 100;
                         var position = premium > 0 ? "premium" : "discount";
-                        output.AppendLine($"  • {product.Name}: Competitor ${price:F2} vs Our ${product.CurrentPrice:F2} ({premium:+0.1;-0.1}% {position})");
+                        output.AppendLine($"  • {product.Name}: Competitor ${price:F2} vs Our ${product.CurrentPrice:F2} ({premium:+0.0;-0.0}% {position})");
                     }
                 }
                 output.AppendLine();

@@ -1512,7 +1512,7 @@ Returns normalized power index for each player (sums to 1).")]
                     var item = problem.Items.FirstOrDefault(i => i.Id == itemId);
                     if (item != null)
                     {
-                        sb.AppendLine($"  ✓ {item.Name ?? item.Id}: value={item.Value}, weight={item.Weight}kg, volume={item.Volume}");
+                        sb.AppendLine($"  ✓ {(string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)}: value={item.Value}, weight={item.Weight}kg, volume={item.Volume}");
                         totalWeight += item.Weight;
                         totalVolume += item.Volume;
                     }
@@ -1532,7 +1532,7 @@ Returns normalized power index for each player (sums to 1).")]
                     sb.AppendLine($"\n❌ Items Not Packed:");
                     foreach (var item in unpackedItems)
                     {
-                        sb.AppendLine($"  ✗ {item.Name ?? item.Id}: value={item.Value}, weight={item.Weight}kg, volume={item.Volume}");
+                        sb.AppendLine($"  ✗ {(string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)}: value={item.Value}, weight={item.Weight}kg, volume={item.Volume}");
                     }
                 }
             }

@@ -377,8 +377,7 @@ public static class PolygonGeometry
         {
             reflected[i] = new double[] { -polygon[i][0], -polygon[i][1] };
         }
-        // Reverse to maintain counter-clockwise winding
-        Array.Reverse(reflected);
+        // A point reflection keeps the counter-clockwise winding, so the order stays.
         return reflected;
     }
     
@@ -391,32 +390,28 @@ public static class PolygonGeometry
         var edgesA = GetEdgeVectors(polyA);
         var edgesB = GetEdgeVectors(polyB);
         
-        // Start with combined first vertex of each
-        double startX = polyA[0][0] + polyB[0][0];
-        double startY = polyA[0][1] + polyB[0][1];
+        // Start with the combined lowest vertex (lowest y, then lowest x) of each
+        int i = LowestVertex(polyA), j = LowestVertex(polyB);
+        double startX = polyA[i][0] + polyB[j][0];
+        double startY = polyA[i][1] + polyB[j][1];
         var result = new List<double[]> { new double[] { startX, startY } };
         
-        int i = 0, j = 0;
         double x = startX, y = startY;
         
         // Merge edge vectors in sorted angle order
-        for (int count = 0, total = edgesA.Count + edgesB.Count; count < total; count++)
+        for (int usedA = 0, usedB = 0; usedA < edgesA.Count || usedB < edgesB.Count; )
         {
             var edgeA = edgesA[i];
             var edgeB = edgesB[j];
             
             // Sign of the cross product picks which edge comes first by angle; zero means parallel
-            // edges, and both indices advance.
-            double crossZ = edgeA.dx * edgeB.dy - edgeA.dy * edgeB.dx;
+            // edges, and both indices advance. Once one polygon's edges are used, the other's follow.
+            double crossZ = usedB == edgesB.Count ? 1 : usedA == edgesA.Count ? -1 :
+                edgeA.dx * edgeB.dy - edgeA.dy * edgeB.dx;
             
-            // Both edges are added on every step; the merge only stays correct when exactly one
-            // index advances unless they are parallel.
-            x += edgeA.dx + edgeB.dx;
-            y += edgeA.dy + edgeB.dy;
+            if (crossZ >= 0) { x += edgeA.dx; y += edgeA.dy; i = (i + 1) % edgesA.Count; usedA++; }
+            if (crossZ <= 0) { x += edgeB.dx; y += edgeB.dy; j = (j + 1) % edgesB.Count; usedB++; }
             result.Add(new double[] { x, y });
-            
-            if (crossZ >= 0) i = (i + 1) % edgesA.Count;
-            if (crossZ <= 0) j = (j + 1) % edgesB.Count;
         }
         
         // Close the polygon
@@ -431,6 +426,17 @@ public static class PolygonGeometry
         }
         
         return result.ToArray();
+    }
+    
+    private static int LowestVertex(double[][] polygon)
+    {
+        int lowest = 0;
+        for (int k = 1; k < polygon.Length; k++)
+        {
+            if (polygon[k][1] < polygon[lowest][1] || (polygon[k][1] == polygon[lowest][1] && polygon[k][0] < polygon[lowest][0]))
+                lowest = k;
+        }
+        return lowest;
     }
     
     private static List<(double dx, double dy)> GetEdgeVectors(double[][] polygon)
@@ -690,9 +696,9 @@ public static class PolygonGeometry
             double dx = nfp[j][0] - nfp[i][0];
             double dy = nfp[j][1] - nfp[i][1];
             
-            // Normal perpendicular to edge
-            double nx = -(dy);
-            double ny = dx;
+            // Outward normal of a counter-clockwise edge
+            double nx = dy;
+            double ny = -dx;
             
             // Normalize
             double len = Math.Sqrt(nx * nx + ny * ny);

@@ -471,8 +471,7 @@ public class RoutingSolverService : IRoutingSolverService
                             var previousIndex = index;
                             index = solution.Value(localRouting.NextVar(index));
                             
-                            var arcCost = localRouting.GetArcCostForVehicle(previousIndex, index, vehicleId);
-                            route.Distance += arcCost;
+                            route.Distance += problem.DistanceMatrix[manager.IndexToNode(previousIndex)][manager.IndexToNode(index)];
                         }
 
                         var endNodeIndex = manager.IndexToNode(index);

@@ -39,8 +39,23 @@ public class RGMMonteCarloEngine : IRGMMonteCarloEngine
 
     public Task<RGMMonteCarloResult> SimulateRGMStrategyAsync(List<RGMProduct> portfolio, RGMStrategy strategy, RGMMarketAssumptions assumptions)
     {
-        return Task.Run(() => Simulate(portfolio, strategy, assumptions).Summary);
+        return Task.Run(() =>
+        {
+            var unpriced = UnpricedSkus(portfolio, strategy);
+            if (unpriced.Count > 0)
+                throw new ArgumentException($"Prices must be positive and promotion discounts between 0 and 1; not so for {string.Join(", ", unpriced)}");
+            return Simulate(portfolio, strategy, assumptions).Summary;
+        });
     }
+
+    /// <summary>
+    /// SKUs whose price is not positive or whose running promotion has a discount outside
+    /// [0, 1): their demand has no value, so they are not simulated.
+    /// </summary>
+    private static List<string> UnpricedSkus(List<RGMProduct> portfolio, RGMStrategy strategy) =>
+        portfolio.Where(p => PriceOf(p, strategy) <= 0 ||
+                (strategy.PromotionDurations.GetValueOrDefault(p.SKU) > 0 && strategy.PromotionDiscounts.GetValueOrDefault(p.SKU) is < 0 or >= 1))
+            .Select(p => p.SKU).ToList();
 
     public Task<RGMValidationResult> ValidateStrategyAsync(List<RGMProduct> portfolio, RGMStrategy strategy, RGMMarketAssumptions assumptions)
     {
@@ -75,11 +90,15 @@ public class RGMMonteCarloEngine : IRGMMonteCarloEngine
                     validation.Warnings.Add($"{product.SKU}: price elasticity {product.PriceElasticity} is not negative; demand would not fall with price");
             }
 
-            var (result, npvs) = Simulate(portfolio, strategy, assumptions);
-            validation.MonteCarloAnalysis = result;
-            var profitProbability = npvs.Count(npv => npv > 0) / (double)npvs.Length;
-            if (1 - profitProbability > 1 - strategy.RiskTolerance)
-                validation.Warnings.Add($"Chance of a negative NPV is {1 - profitProbability:P1}, above the accepted {1 - strategy.RiskTolerance:P1}");
+            double profitProbability = 0;
+            if (UnpricedSkus(portfolio, strategy).Count == 0)
+            {
+                var (result, npvs) = Simulate(portfolio, strategy, assumptions);
+                validation.MonteCarloAnalysis = result;
+                profitProbability = npvs.Count(npv => npv > 0) / (double)npvs.Length;
+                if (1 - profitProbability > 1 - strategy.RiskTolerance)
+                    validation.Warnings.Add($"Chance of a negative NPV is {1 - profitProbability:P1}, above the accepted {1 - strategy.RiskTolerance:P1}");
+            }
 
             if (validation.Errors.Count > 0)
                 validation.RecommendedActions.Add("Fix the errors: every price must be positive and above unit cost, and the strategy may only name SKUs of the portfolio");

@@ -647,13 +647,13 @@ namespace LP.Services.Specialized
             long minY = 0, maxY = 1000;
             
             if (constraint.Parameters.TryGetValue("minX", out var minXObj))
-                minX = Convert.ToInt64(minXObj);
+                minX = ToInt64(minXObj);
             if (constraint.Parameters.TryGetValue("maxX", out var maxXObj))
-                maxX = Convert.ToInt64(maxXObj);
+                maxX = ToInt64(maxXObj);
             if (constraint.Parameters.TryGetValue("minY", out var minYObj))
-                minY = Convert.ToInt64(minYObj);
+                minY = ToInt64(minYObj);
             if (constraint.Parameters.TryGetValue("maxY", out var maxYObj))
-                maxY = Convert.ToInt64(maxYObj);
+                maxY = ToInt64(maxYObj);
             
             // Apply bounds to relevant variables based on their names
             foreach (var varName in constraint.VariableNames)
@@ -678,6 +678,10 @@ namespace LP.Services.Specialized
             
             _logger.LogDebug($"Added BoundingBox constraint: X=[{minX},{maxX}], Y=[{minY},{maxY}]");
         }
+
+        // Over MCP, parameter values arrive as JsonElement, which Convert cannot take.
+        private static long ToInt64(object value) =>
+            value is System.Text.Json.JsonElement jsonElement ? jsonElement.GetInt64() : Convert.ToInt64(value);
         /// <summary>
         /// Adds an Element constraint (value lookup in array).
         /// </summary>
