@@ -113,9 +113,16 @@ public class AnalyticsToolsTests(ServerFixture server)
     [Fact]
     public async Task DecompositionExportAddsUpToTheOriginal()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"decomposition-{Guid.NewGuid():N}.csv");
+        // Written in the invariant form under a culture with decimal commas, and only inside the working folder.
+        var path = $"decomposition-{Guid.NewGuid():N}.csv";
+        var outside = Path.Combine(Path.GetTempPath(), path);
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("nb-NO");
         var result = await server.CallAsync("export_decomposition_to_csv", new() { ["data"] = Series(36, Seasonal), ["outputPath"] = path });
+        var refused = await server.CallAsync("export_decomposition_to_csv", new() { ["data"] = Series(36, Seasonal), ["outputPath"] = outside });
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
+        Assert.StartsWith("❌ CSV Export Error", refused);
+        Assert.False(File.Exists(outside));
         Assert.Contains("Records: 36", result);
         var lines = File.ReadAllLines(path);
         File.Delete(path);

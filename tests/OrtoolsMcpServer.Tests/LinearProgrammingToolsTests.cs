@@ -60,6 +60,10 @@ public class LinearProgrammingToolsTests(ServerFixture server)
         });
 
         Assert.Contains("Return Range: 3.00 % to 8.00 %", result);
+        // The end points hold the lowest- and the highest-return asset alone.
+        Assert.Contains("3.00 %        | 10.00 %", result);
+        Assert.Contains("8.00 %        | 20.00 %", result);
+        Assert.DoesNotContain("not monotonic", result);
         Assert.Contains("5.50 %        | 11.00 %", result);
         Assert.Contains("6.75 %        | 14.01 %", result);
     }
@@ -84,16 +88,20 @@ public class LinearProgrammingToolsTests(ServerFixture server)
         // The third column is nearly 3 × the first, so one component carries almost everything.
         var pca = await server.CallAsync("apply_pca_reduction", new()
         {
-            ["dataMatrix"] = Json("[[1,2,3],[2,4,6.5],[3,6,9.2],[4,8,12.1],[5,10,14.8],[6,12,18.3]]"), ["numberOfComponents"] = 2
+            ["dataMatrix"] = Json("[[1,2,3],[2,4,6.5],[3,6,9.2],[4,8,12.1],[5,10,14.8],[6,12,18.3]]"), ["numberOfComponents"] = 2,
+            ["exportPath"] = $"pca-{Guid.NewGuid():N}.csv"
         });
         Assert.Contains("Components Extracted: 2", pca);
+        var exported = Directory.GetFiles(".", "pca-*_components.csv");
+        Assert.Equal("Variable,PC1,PC2", File.ReadLines(Assert.Single(exported)).First());
+        Array.ForEach(Directory.GetFiles(".", "pca-*.csv"), File.Delete);
         Assert.Contains("First component explains 100.0 % of variance", pca);
     }
 
     [Fact]
     public async Task ExportWritesTheWeightsAndStatistics()
     {
-        var folder = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}");
+        var folder = $"export-{Guid.NewGuid():N}";
         var result = await server.CallAsync("export_portfolio_results", new()
         {
             ["portfolioWeights"] = Json("""{"Stocks":0.5,"Bonds":0.3,"REITs":0.2}"""), ["covarianceMatrix"] = Json(Covariance),

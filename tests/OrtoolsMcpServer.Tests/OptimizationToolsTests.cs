@@ -1,5 +1,9 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using LP.Samples;
+using LP.Services.Specialized;
+using LP.Tools;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace OrtoolsMcpServer.Tests;
 
@@ -95,6 +99,15 @@ public class OptimizationToolsTests(ServerFixture server)
         Assert.Contains("Status: Optimal", result);
         Assert.Contains("Makespan: 10", result);
         Assert.Contains("j1_t3: Machine machine3, Time [8-10]", result);
+    }
+
+    [Fact]
+    public async Task RestaurantSampleGetsAScheduleWithinItsHardConstraints()
+    {
+        var scheduling = server.Services.GetRequiredService<ISchedulingSolverService>();
+        var solution = await scheduling.SolveEmployeeSchedulingAsync(SchedulingSampleGenerator.CreateSampleProblem(SchedulingScenarioType.RestaurantStaffing));
+
+        Assert.Equal(LP.Models.Scheduling.SchedulingStatus.Optimal, solution.Status);
     }
 
     [Fact]
@@ -265,6 +278,9 @@ public class OptimizationToolsTests(ServerFixture server)
             """));
         Assert.Contains("Variables: 4", await Solve("analyze_qp", qp));
         Assert.Contains("No critical issues found", await Solve("validate_qp_problem", qp));
+        Assert.Contains("Duplicate variable name: x", await Solve("validate_qp_problem", """
+            {"variables":[{"name":"x"},{"name":"x"}],"objective":{"quadraticCoefficients":{"x":1}}}
+            """));
     }
 
     [Fact]

@@ -47,7 +47,7 @@ public static class SchedulingSampleGenerator
                     new SkillLevel { Skill = "cooking", Level = 4 },
                     new SkillLevel { Skill = "serving", Level = 3 }
                 },
-                AvailableHours = new[] { TimeSpan.FromHours(8), TimeSpan.FromHours(18) },
+                AvailableHours = new[] { TimeSpan.FromHours(8), TimeSpan.FromHours(23) },
                 Preferences = new[]
                 {
                     new ShiftPreference { ShiftId = "lunch_mon", Level = PreferenceLevel.Like, Weight = 1.0 },
@@ -60,6 +60,7 @@ public static class SchedulingSampleGenerator
                 HourlyRate = 12.0, MaxHoursPerWeek = 35, MinHoursPerWeek = 15,
                 Skills = new[]
                 {
+                    new SkillLevel { Skill = "cooking", Level = 2 },
                     new SkillLevel { Skill = "serving", Level = 4 },
                     new SkillLevel { Skill = "cashier", Level = 5 }
                 },
@@ -77,9 +78,10 @@ public static class SchedulingSampleGenerator
                 Skills = new[]
                 {
                     new SkillLevel { Skill = "cooking", Level = 5 },
+                    new SkillLevel { Skill = "serving", Level = 3 },
                     new SkillLevel { Skill = "management", Level = 3 }
                 },
-                AvailableHours = new[] { TimeSpan.FromHours(10), TimeSpan.FromHours(22) },
+                AvailableHours = new[] { TimeSpan.FromHours(10), TimeSpan.FromHours(23) },
                 Preferences = new[]
                 {
                     new ShiftPreference { ShiftId = "dinner_fri", Level = PreferenceLevel.Neutral, Weight = 1.0 },
@@ -146,8 +148,8 @@ public static class SchedulingSampleGenerator
             }
         };
 
-        // Every hard constraint flag is on. Minimum hours (20 + 15 + 25 = 60) must fit within the
-        // hours the seven shifts offer, or the model becomes infeasible.
+        // Every hard constraint flag is on. Minimum hours (20 + 15 + 25 = 60) fit within the 76
+        // hours the seven shifts need, and all three can cook and serve for the three-person dinners.
         return new EmployeeSchedulingProblem
         {
             Employees = employees,
@@ -178,8 +180,8 @@ public static class SchedulingSampleGenerator
     /// </summary>
     private static EmployeeSchedulingProblem CreateHospitalNursingProblem()
     {
-        // Both nurses have narrow hour windows, 36–40 and 32–36, which limits how the 12-hour and
-        // 8-hour shifts can combine into a feasible week.
+        // The 12-hour rest rule lets a nurse take day_mon or night_mon, not both, so a week holds at
+        // most 12 + 8 + 8 = 28 hours; the minimums, 28 and 24, fit within that.
         var employees = new[]
         {
             new Employee
@@ -188,7 +190,7 @@ public static class SchedulingSampleGenerator
                 // The staffing demand exceeds headcount, so any solver handling of unmet coverage
                 // shapes the result.
                 Id = "nurse_1", Name = "Sarah RN",
-                HourlyRate = 35.0, MaxHoursPerWeek = 40, MinHoursPerWeek = 36,
+                HourlyRate = 35.0, MaxHoursPerWeek = 40, MinHoursPerWeek = 28,
                 Skills = new[]
                 {
                     new SkillLevel { Skill = "general_nursing", Level = 5 },
@@ -203,7 +205,7 @@ public static class SchedulingSampleGenerator
             new Employee
             {
                 Id = "nurse_2", Name = "Mike RN",
-                HourlyRate = 38.0, MaxHoursPerWeek = 36, MinHoursPerWeek = 32,
+                HourlyRate = 38.0, MaxHoursPerWeek = 36, MinHoursPerWeek = 24,
                 Skills = new[]
                 {
                     new SkillLevel { Skill = "general_nursing", Level = 4 },

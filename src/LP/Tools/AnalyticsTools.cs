@@ -2,6 +2,7 @@ using ModelContextProtocol.Server;
 using LP.Models;
 using LP.Services;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text.Json;
 
 namespace LP.Tools;
@@ -199,7 +200,7 @@ public static class AnalyticsTools
             var result = new System.Text.StringBuilder();
             result.AppendLine("=== 📊 Sample Time Series Data Generated ===");
             result.AppendLine($"Data Points: {data.Count}");
-            result.AppendLine($"Period: {startYear} - {startYear + (dataPoints / 12)}");
+            result.AppendLine($"Period: {startYear} - {startYear + ((dataPoints - 1) / 12)}");
             result.AppendLine($"Features: Trend={includeTrend}, Seasonal={includeSeasonal}, Noise={includeNoise}");
             result.AppendLine("\n📈 **Sample Data (first 10 points):**");
             foreach (var point in data.Take(10))
@@ -247,14 +248,15 @@ public static class AnalyticsTools
             var result = await analyticsService.AnalyzeTimeSeriesAsync(request, cancellationToken);
 
             // Ensure directory exists
-            var directory = Path.GetDirectoryName(outputPath);
+            var fullPath = OutputPaths.InWorkingFolder(outputPath);
+            var directory = Path.GetDirectoryName(fullPath);
             if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
             }
 
             // Write CSV file
-            using var writer = new StreamWriter(outputPath);
+            using var writer = new StreamWriter(fullPath);
             
             // Header
             await writer.WriteLineAsync("Timestamp,Original,Trend,Seasonal,Residual");
@@ -263,16 +265,15 @@ public static class AnalyticsTools
             for (int i = 0; i < data.Count; i++)
             {
                 var trend = result.Trend != null && i < result.Trend.Count 
-                    ? result.Trend[i].ToString("F4") : "N/A";
+                    ? result.Trend[i].ToString("F4", CultureInfo.InvariantCulture) : "N/A";
                 var seasonal = result.Seasonal != null && i < result.Seasonal.Count 
-                    ? result.Seasonal[i].ToString("F4") : "N/A";
+                    ? result.Seasonal[i].ToString("F4", CultureInfo.InvariantCulture) : "N/A";
                 var residual = result.Residual != null && i < result.Residual.Count 
-                    ? result.Residual[i].ToString("F4") : "N/A";
+                    ? result.Residual[i].ToString("F4", CultureInfo.InvariantCulture) : "N/A";
                 
-                await writer.WriteLineAsync($"{data[i].Timestamp},{data[i].Value:F4},{trend},{seasonal},{residual}");
+                await writer.WriteLineAsync(string.Create(CultureInfo.InvariantCulture, $"{data[i].Timestamp},{data[i].Value:F4},{trend},{seasonal},{residual}"));
             }
 
-            var fullPath = Path.GetFullPath(outputPath);
             return $"✅ **Decomposition exported successfully!**\n" +
                    $"📁 File: `{fullPath}`\n" +
                    $"📊 Records: {data.Count}\n" +

@@ -374,8 +374,13 @@ public static class LinearProgrammingTools
         var issues = new List<string>();
         var warnings = new List<string>();
 
-        // First validate the base LP problem using existing logic
-        ValidateLpProblem(problem); // Returns string, but we don't need its result for this method
+        // First validate the base LP problem, with the QP's own objective. Its critical issues count
+        // here too, save a missing linear objective where quadratic terms stand for it.
+        var baseValidation = ValidateLpProblem(new LpProblem { Variables = problem.Variables, Constraints = problem.Constraints, Objective = problem.Objective });
+        issues.AddRange(baseValidation.Split('\n').Select(line => line.TrimEnd())
+            .SkipWhile(line => !line.EndsWith("critical issue(s) found:")).Skip(1)
+            .TakeWhile(line => line.StartsWith("  • ")).Select(line => line[4..])
+            .Where(issue => issue != "No objective function defined" || problem.Objective?.QuadraticCoefficients?.Count is not > 0));
 
         // Additional QP-specific validation
         if (problem.Objective?.QuadraticCoefficients != null)
@@ -497,7 +502,7 @@ public static class LinearProgrammingTools
             }
 
             var validationResult = ValidateMarkowitzInputs(matrix2D, expectedReturns, assetNames, targetReturn);
-            if (!string.IsNullOrEmpty(validationResult))
+            if (validationResult.Contains("Validation Failed"))
             {
                 return validationResult; // Return validation errors
             }
@@ -523,10 +528,10 @@ public static class LinearProgrammingTools
                 var lpResult = await SolveMarkowitzWithLPRelaxation(solverService, matrix2D, 
                     expectedReturns, assetNames, targetReturn, longOnly, cancellationToken);
                 
-                return lpResult;
+                return validationResult + lpResult;
             }
 
-            return analyticalResult;
+            return validationResult + analyticalResult;
         }
         catch (Exception ex)
         {
@@ -774,11 +779,13 @@ public static class LinearProgrammingTools
                 }
             }
 
-            // CRITICAL: Validate monotonicity - risk should increase with return in efficient frontier
+            // CRITICAL: Validate monotonicity - risk should increase with return in efficient frontier.
+            // Below the minimum-risk portfolio risk rightly falls as return rises, so the check starts there.
             bool isMonotonic = true;
-            for (int i = 1; i < frontierPoints.Count; i++)
+            var minRiskIndex = frontierPoints.FindIndex(p => p.status.StartsWith("Optimal") && p.risk == frontierPoints.Where(q => q.status.StartsWith("Optimal")).Min(q => q.risk));
+            for (int i = Math.Max(1, minRiskIndex + 1); i < frontierPoints.Count; i++)
             {
-                if (frontierPoints[i].status == "Optimal" && frontierPoints[i-1].status == "Optimal")
+                if (frontierPoints[i].status.StartsWith("Optimal") && frontierPoints[i-1].status.StartsWith("Optimal"))
                 {
                     if (frontierPoints[i].risk < frontierPoints[i-1].risk - 1e-6) // Allow tiny numerical errors
                     {
@@ -795,8 +802,8 @@ public static class LinearProgrammingTools
             
             foreach (var point in frontierPoints)
             {
-                var statusEmoji = point.status == "Optimal" ? "✅" : "❌";
-                if (point.status == "Optimal")
+                var statusEmoji = point.status.StartsWith("Optimal") ? "✅" : "❌";
+                if (point.status.StartsWith("Optimal"))
                 {
                     results.AppendLine($"   {point.targetReturn:P2}        | {point.risk:P2}         | {point.actualReturn:P2}        | {statusEmoji} {point.status}");
                 }
@@ -821,7 +828,7 @@ public static class LinearProgrammingTools
             results.AppendLine("  • Points below frontier are sub-optimal");
             
             // Summary statistics
-            var optimalPoints = frontierPoints.Where(p => p.status == "Optimal").ToList();
+            var optimalPoints = frontierPoints.Where(p => p.status.StartsWith("Optimal")).ToList();
             if (optimalPoints.Count >= 2)
             {
                 var minRisk = optimalPoints.Min(p => p.risk);
@@ -1122,6 +1129,7 @@ public static class LinearProgrammingTools
             {
                 warningResult.AppendLine($"  • {warning}");
             }
+            return warningResult.ToString(); // Notes only, no blocking issues
         }
 
         return string.Empty; // No blocking issues
@@ -1397,7 +1405,7 @@ public static class LinearProgrammingTools
             // Export if path provided
             if (!string.IsNullOrEmpty(exportPath))
             {
-                factorModel.ExportFactorModel(exportPath, assetNames);
+                factorModel.ExportFactorModel(OutputPaths.InWorkingFolder(exportPath), assetNames);
             }
 
             return result;
@@ -1455,7 +1463,7 @@ public static class LinearProgrammingTools
             // Export if path provided
             if (!string.IsNullOrEmpty(exportPath))
             {
-                PCAHelper.ExportPCAResults(pcaResult, exportPath, variableNames);
+                PCAHelper.ExportPCAResults(pcaResult, OutputPaths.InWorkingFolder(exportPath), variableNames);
             }
 
             return PCAHelper.FormatPCAResults(pcaResult, variableNames);
@@ -1508,7 +1516,7 @@ public static class LinearProgrammingTools
                 }
             }
 
-            return PortfolioExporter.ExportToCSV(portfolioWeights, matrix2D, expectedReturns, assetNames, exportPath);
+            return PortfolioExporter.ExportToCSV(portfolioWeights, matrix2D, expectedReturns, assetNames, OutputPaths.InWorkingFolder(exportPath));
         }
         catch (Exception ex)
         {
@@ -2380,7 +2388,7 @@ public static class LinearProgrammingTools
                 var assetName = assetNames[i];
                 var weightVar = new Variable
                 {
-                    Name = "w_" + assetName,
+                    Name = "x_" + assetName,
                     Type = VariableType.Continuous,
                     LowerBound = weightLowerBound,
                     UpperBound = weightUpperBound
@@ -2548,7 +2556,7 @@ public static class LinearProgrammingTools
                         // Look for patterns like "  Stocks: 45.23% (0.45)"
                         foreach (var asset in assets)
                         {
-                            if (line.Contains(asset) && line.Contains(":") && line.Contains("("))
+                            if (line.TrimStart().StartsWith(asset + ":") && line.Contains("("))
                             {
                                 var start = line.IndexOf('(');
                                 var end = line.IndexOf(')');
@@ -2702,11 +2710,8 @@ public static class LinearProgrammingTools
         
         if (Math.Abs(totalWeight) < 1e-10)
         {
-            // All weights zero - use equal weight as fallback
-            foreach (var asset in assetNames)
-            {
-                weights[asset] = 1.0 / assetNames.Length;
-            }
+            // All weights zero: nothing was solved, so there are no weights to report
+            return null;
         }
         else if (Math.Abs(totalWeight - 1.0) > 1e-4)
         {

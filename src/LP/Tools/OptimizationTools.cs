@@ -260,8 +260,13 @@ public static class OptimizationTools
         var issues = new List<string>();
         var warnings = new List<string>();
 
-        // First validate as LP
-        ValidateLpProblem(problem);
+        // First validate as LP, with the QP's own objective. Its critical issues count here too,
+        // save a missing linear objective where quadratic terms stand for it.
+        var baseValidation = ValidateLpProblem(new LpProblem { Variables = problem.Variables, Constraints = problem.Constraints, Objective = problem.Objective });
+        issues.AddRange(baseValidation.Split('\n').Select(line => line.TrimEnd())
+            .SkipWhile(line => !line.EndsWith("critical issue(s) found:")).Skip(1)
+            .TakeWhile(line => line.StartsWith("  • ")).Select(line => line[4..])
+            .Where(issue => issue != "No objective function defined" || problem.Objective?.QuadraticCoefficients?.Count is not > 0));
 
         // Check quadratic-specific validation
         if (problem.Objective?.QuadraticCoefficients != null)
@@ -1202,7 +1207,10 @@ Small n values have highest score impact due to 1/n weighting.")]
             result.TotalSolveTimeSeconds = totalStopwatch.Elapsed.TotalSeconds;
             result.EstimatedScore = totalScore;
             result.ScoreBreakdown = scoreByRange;
-            result.Status = result.FailedCount == 0 ? "Complete" : "PartiallyComplete";
+            if (result.Status != "Cancelled")
+            {
+                result.Status = result.FailedCount == 0 ? "Complete" : "PartiallyComplete";
+            }
 
             // Write CSV file if output path specified
             if (!string.IsNullOrEmpty(problem.OutputPath))

@@ -190,7 +190,7 @@ public static class PCAHelper
         string[]? variableNames = null)
     {
         // Ensure directory exists
-        var directory = Path.GetDirectoryName(basePath) ?? "./";
+        var directory = Path.GetDirectoryName(basePath) is { Length: > 0 } folder ? folder : "./";
         Directory.CreateDirectory(directory);
         
         // basePath is used as a file-name prefix, so "out/pca.csv" writes out/pca_components.csv,
@@ -212,14 +212,14 @@ public static class PCAHelper
 
                 for (int i = 0; i < result.PrincipalComponents.RowCount; i++)
                 {
-                    // Names are not length-checked here, so a shorter array throws partway through
-                    // writing the file.
-                    var varName = variableNames?[i] ?? $"Asset_{i + 1}";
+                    // As in the formatter, names that do not match the variable count give way
+                    // to the generic names.
+                    var varName = variableNames?.Length == result.PrincipalComponents.RowCount ? variableNames[i] : $"Asset_{i + 1}";
                     
                     writer.Write(varName);
                     for (int c = 0; c < result.PrincipalComponents.ColumnCount; c++)
                     {
-                        writer.Write($",{result.PrincipalComponents[i, c]:F6}");
+                        writer.Write(FormattableString.Invariant($",{result.PrincipalComponents[i, c]:F6}"));
                     }
                     writer.WriteLine();
                 }
@@ -240,8 +240,8 @@ public static class PCAHelper
                     // The running total counts only the exported components. Its final value
                     // equals the "Total Variance Explained" shown in the formatted summary.
                     cumulative += result.ExplainedVarianceRatio[i];
-                    writer.WriteLine($"PC{i+1},{result.ExplainedVariance[i]:F6}," +
-                                   $"{result.ExplainedVarianceRatio[i]:F6},{cumulative:F6}");
+                    writer.WriteLine(FormattableString.Invariant($"PC{i+1},{result.ExplainedVariance[i]:F6},") +
+                                   FormattableString.Invariant($"{result.ExplainedVarianceRatio[i]:F6},{cumulative:F6}"));
                 }
             }
         }
@@ -264,7 +264,7 @@ public static class PCAHelper
                     writer.Write($"Obs_{i + 1}");
                     for (int c = 0; c < result.TransformedData.ColumnCount; c++)
                     {
-                        writer.Write($",{result.TransformedData[i, c]:F6}");
+                        writer.Write(FormattableString.Invariant($",{result.TransformedData[i, c]:F6}"));
                     }
                     writer.WriteLine();
                 }

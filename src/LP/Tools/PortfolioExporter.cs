@@ -35,7 +35,7 @@ public static class PortfolioExporter
                     // Values are written raw, so an asset name containing a comma shifts the
                     // columns. The numbers are formatted with the current culture, so a comma
                     // decimal separator also breaks the columns.
-                    writer.WriteLine($"{asset},{weight:F6},{expReturn:F6},{weightedReturn:F6}");
+                    writer.WriteLine(FormattableString.Invariant($"{asset},{weight:F6},{expReturn:F6},{weightedReturn:F6}"));
                 }
             }
 
@@ -53,7 +53,7 @@ public static class PortfolioExporter
                     writer.Write(assetNames[i]);
                     for (int j = 0; j < assetNames.Length; j++)
                     {
-                        writer.Write($",{covarianceMatrix[i, j]:F8}");
+                        writer.Write(FormattableString.Invariant($",{covarianceMatrix[i, j]:F8}"));
                     }
                     writer.WriteLine();
                 }
@@ -76,7 +76,7 @@ public static class PortfolioExporter
                         // 1. A zero or negative variance on either diagonal gives Infinity or NaN
                         // in the file instead of throwing.
                         double correlation = covarianceMatrix[i, j] / Math.Sqrt(covarianceMatrix[i, i] * covarianceMatrix[j, j]);
-                        writer.Write($",{correlation:F6}");
+                        writer.Write(FormattableString.Invariant($",{correlation:F6}"));
                     }
                     writer.WriteLine();
                 }
@@ -119,14 +119,14 @@ public static class PortfolioExporter
                 // reports 0.
                 double sharpeRatio = portfolioRisk > 0 ? expectedReturn / portfolioRisk : 0;
 
-                writer.WriteLine($"Expected Return,{expectedReturn:F6}");
-                writer.WriteLine($"Portfolio Risk,{portfolioRisk:F6}");
-                writer.WriteLine($"Portfolio Variance,{portfolioVariance:F6}");
-                writer.WriteLine($"Sharpe Ratio,{sharpeRatio:F6}");
+                writer.WriteLine(FormattableString.Invariant($"Expected Return,{expectedReturn:F6}"));
+                writer.WriteLine(FormattableString.Invariant($"Portfolio Risk,{portfolioRisk:F6}"));
+                writer.WriteLine(FormattableString.Invariant($"Portfolio Variance,{portfolioVariance:F6}"));
+                writer.WriteLine(FormattableString.Invariant($"Sharpe Ratio,{sharpeRatio:F6}"));
                 writer.WriteLine($"Number of Assets,{assetNames.Length}");
                 // This sums every value in the weights dictionary, including keys not listed in
                 // assetNames, so it can differ from the weights written to portfolio_weights.csv.
-                writer.WriteLine($"Total Weight,{portfolioWeights.Values.Sum():F6}");
+                writer.WriteLine(FormattableString.Invariant($"Total Weight,{portfolioWeights.Values.Sum():F6}"));
             }
 
             return $"✅ Portfolio analysis exported successfully to: {exportPath}\n" +

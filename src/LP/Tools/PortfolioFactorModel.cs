@@ -168,7 +168,7 @@ public class PortfolioFactorModel
                 writer.Write(assetName);
                 for (int f = 0; f < FactorLoadings.ColumnCount; f++)
                 {
-                    writer.Write($",{FactorLoadings[i, f]:F6}");
+                    writer.Write(FormattableString.Invariant($",{FactorLoadings[i, f]:F6}"));
                 }
                 writer.WriteLine();
             }
@@ -181,7 +181,7 @@ public class PortfolioFactorModel
             for (int i = 0; i < SpecificRisks.Count; i++)
             {
                 var assetName = assetNames?[i] ?? $"Asset_{i}";
-                writer.WriteLine($"{assetName},{SpecificRisks[i]:F6}");
+                writer.WriteLine(FormattableString.Invariant($"{assetName},{SpecificRisks[i]:F6}"));
             }
         }
 
@@ -191,7 +191,7 @@ public class PortfolioFactorModel
             writer.WriteLine("Factor,Variance");
             for (int f = 0; f < FactorVariances.Count; f++)
             {
-                writer.WriteLine($"Factor_{f + 1},{FactorVariances[f]:F6}");
+                writer.WriteLine(FormattableString.Invariant($"Factor_{f + 1},{FactorVariances[f]:F6}"));
             }
         }
     }
