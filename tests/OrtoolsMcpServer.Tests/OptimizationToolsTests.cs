@@ -154,6 +154,35 @@ public class OptimizationToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task VehicleRoutingOpenRoutesPickupsAndWorkingHours()
+    {
+        // An open route stops at its last visit: D → A → B, without the way back.
+        var open = await Solve("solve_vehicle_routing", """
+            {"locations":[{"id":"D","isDepot":true},{"id":"A"},{"id":"B"}],"vehicles":[{"id":"V1","capacity":100,"startLocationId":"D"}],
+             "distanceMatrix":[[0,5,6],[5,0,5],[6,5,0]],"constraints":{"openRoutes":true},"options":{"timeLimit":1}}
+            """);
+        Assert.Contains("Total Distance: 10", open);
+        Assert.Contains("Route: D → A → B\n", open.ReplaceLineEndings("\n"));
+
+        // V2 works from D2, and B's pickup comes before A's delivery although A → B is the cheap way round.
+        var pickup = await Solve("solve_vehicle_routing", """
+            {"locations":[{"id":"D1","isDepot":true},{"id":"D2","isDepot":true},{"id":"A"},{"id":"B"}],
+             "vehicles":[{"id":"V1","capacity":100,"startLocationId":"D1","endLocationId":"D1"},{"id":"V2","capacity":100,"startLocationId":"D2","endLocationId":"D2"}],
+             "distanceMatrix":[[0,50,50,50],[50,0,1,10],[50,10,0,1],[50,1,10,0]],
+             "constraints":{"pickupDeliveryPairs":[{"pickupLocationId":"B","deliveryLocationId":"A"}]},"options":{"timeLimit":1}}
+            """);
+        Assert.Contains("Route: D2 → B → A → D2", pickup);
+
+        // A, the first location, opens at 20; the driver starts work at 10: out at 10, wait, back at 25.
+        var hours = await Solve("solve_vehicle_routing", """
+            {"locations":[{"id":"A","timeWindow":{"earliestTime":20,"latestTime":30}},{"id":"D","isDepot":true}],
+             "vehicles":[{"id":"V1","capacity":100,"startLocationId":"D","endLocationId":"D","workingHours":{"earliestTime":10,"latestTime":100}}],
+             "distanceMatrix":[[0,5],[5,0]],"options":{"timeLimit":1}}
+            """);
+        Assert.Contains("Duration: 15", hours);
+    }
+
+    [Fact]
     public async Task VehicleRoutingExplainsAnOverloadedFleet()
     {
         var result = await Solve("solve_vehicle_routing",
@@ -211,6 +240,26 @@ public class OptimizationToolsTests(ServerFixture server)
             .Select(m => (X: double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), Y: double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture))).ToArray();
         Assert.Equal(2, positions.Length);
         Assert.True(Math.Abs(positions[0].X - positions[1].X) >= 0.9999 || Math.Abs(positions[0].Y - positions[1].Y) >= 0.9999, result);
+
+        // With no rotations given, the default rotation 0 is used.
+        Assert.Contains("Box Size: 2.0000", await Solve("solve_polygon_packing",
+            """{"polygon":[[0,0],[1,0],[1,1],[0,1]],"count":2,"allowedRotations":null,"collisionMethod":"NoFitPolygon","timeLimit":5,"numWorkers":1}"""));
+    }
+
+    [Fact]
+    public async Task AxisSeparatedPackingKeepsOffCentreSquaresApart()
+    {
+        // The square lies in [0, 1]²; turned 180° about the origin it lies in [-1, 0]².
+        var result = await Solve("solve_polygon_packing",
+            """{"polygon":[[0,0],[1,0],[1,1],[0,1]],"count":2,"allowedRotations":[0,180],"collisionMethod":"TruePolygon","timeLimit":5,"numWorkers":1}""");
+
+        var squares = Regex.Matches(result, @"Position: \((-?[\d.]+), (-?[\d.]+)\), Rotation: (\d+)°").Select(m =>
+        {
+            var (x, y) = (double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
+            return m.Groups[3].Value == "180" ? (X: x - 1, Y: y - 1) : (X: x, Y: y);
+        }).ToArray();
+        Assert.Equal(2, squares.Length);
+        Assert.True(Math.Abs(squares[0].X - squares[1].X) >= 0.9999 || Math.Abs(squares[0].Y - squares[1].Y) >= 0.9999, result);
     }
 
     [Fact]

@@ -94,13 +94,18 @@ public static class HeuristicPolygonPlacer
                 effectiveGridCellSize *= 1.2;
                 i--; // Retry this polygon
                 
-                // Once the square exceeds polyW * n, growth stops and this shape gets a fixed grid
-                // slot with no overlap check or vertices.
+                // Once the square exceeds polyW * n, growth stops and this shape gets its grid
+                // column, just above everything placed so far, so that it overlaps none of them.
                 if (effectiveGridCellSize > polyW * n)
                 {
                     // Emergency fallback - place this polygon and move on
                     i++;
-                    placements.Add(CreateFallbackPlacement(i, n, polygon, rotations));
+                    var fallback = CreateFallbackPlacement(i, n, polygon, rotations);
+                    var slot = PolygonGeometry.GetBoundingBox(PolygonGeometry.TransformPolygon(polygon, fallback.X, fallback.Y, fallback.Rotation));
+                    fallback.Y += placedPolygons.Select(p => PolygonGeometry.GetBoundingBox(p)[3]).DefaultIfEmpty(0).Max() - slot[1];
+                    fallback.TransformedVertices = PolygonGeometry.TransformPolygon(polygon, fallback.X, fallback.Y, fallback.Rotation);
+                    placements.Add(fallback);
+                    placedPolygons.Add(fallback.TransformedVertices);
                 }
             }
         }
@@ -109,7 +114,7 @@ public static class HeuristicPolygonPlacer
         double finalSize = 0;
         foreach (var p in placements)
         {
-            // Fallback placements have no vertices, so they are left out of the final size.
+            // Every placement, the fallbacks too, carries its vertices.
             if (p.TransformedVertices != null)
             {
                 var bb = PolygonGeometry.GetBoundingBox(p.TransformedVertices);

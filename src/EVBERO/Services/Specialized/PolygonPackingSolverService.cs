@@ -28,7 +28,7 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
         {
             _logger.LogInformation(
                 "Starting polygon packing: {Count} polygons, {Rotations} rotations, method={Method}",
-                problem.Count, problem.AllowedRotations.Length, problem.CollisionMethod);
+                problem.Count, problem.AllowedRotations?.Length ?? 0, problem.CollisionMethod);
 
             // Validate problem
             if (problem.Polygon.Length < 3)
@@ -556,10 +556,12 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
                         model.AddImplication(overlapVar, isRot[q, rq]);
                         model.AddBoolOr(new ILiteral[] { overlapVar, isRot[p, rp].Not(), isRot[q, rq].Not() });
 
-                        // Get the minimum separation for this rotation pair
+                        // Get the minimum separation for this rotation pair; Q left of or below P
+                        // is P shifted right or up of Q, so it takes the pair the other way round
                         var sep = minDistances[rp, rq];
                         long minDx = sep.MinDistX;
                         long minDy = sep.MinDistY;
+                        var reverse = minDistances[rq, rp];
 
                         // Constraint: x[p] and x[q] must be separated by at least minDx OR y[p] and y[q] by at least minDy
                         // This ensures that in at least one direction, the polygons don't overlap
@@ -571,11 +573,11 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
                         // Q to the right of P with minimum separation
                         model.Add(x[q] - x[p] >= minDx).OnlyEnforceIf(new ILiteral[] { overlapVar, leftVar });
                         // Q to the left of P with minimum separation
-                        model.Add(x[p] - x[q] >= minDx).OnlyEnforceIf(new ILiteral[] { overlapVar, rightVar });
+                        model.Add(x[p] - x[q] >= reverse.MinDistX).OnlyEnforceIf(new ILiteral[] { overlapVar, rightVar });
                         // Q above P with minimum separation
                         model.Add(y[q] - y[p] >= minDy).OnlyEnforceIf(new ILiteral[] { overlapVar, belowVar });
                         // Q below P with minimum separation
-                        model.Add(y[p] - y[q] >= minDy).OnlyEnforceIf(new ILiteral[] { overlapVar, aboveVar });
+                        model.Add(y[p] - y[q] >= reverse.MinDistY).OnlyEnforceIf(new ILiteral[] { overlapVar, aboveVar });
 
                         model.AddBoolOr(new ILiteral[] { leftVar, rightVar, belowVar, aboveVar, overlapVar.Not() });
                     }
@@ -712,7 +714,8 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
         double[] bboxA,
         double[] bboxB)
     {
-        double width = (bboxA[2] - bboxA[0] + bboxB[2] - bboxB[0]) / 2;
+        // Shifted this far, B lies wholly to the right of A
+        double width = bboxA[2] - bboxB[0];
         double low = 0;
         double high = width;
 
@@ -745,7 +748,8 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
         double[] bboxA,
         double[] bboxB)
     {
-        double height = (bboxA[3] - bboxA[1] + bboxB[3] - bboxB[1]) / 2;
+        // Shifted this far, B lies wholly above A
+        double height = bboxA[3] - bboxB[1];
         double low = 0;
         double high = height;
 
@@ -799,7 +803,7 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
             : maxBBox * n;
         long minBox = problem.FixedBoxSize.HasValue
             ? (long)(problem.FixedBoxSize.Value * scaleFactor)
-            : maxBBox;
+            : rotatedBBoxes.Min(b => Math.Max(b.Width, b.Height));
 
         _logger.LogInformation("Bounding box method: search range [{Min:F3}, {Max:F3}]",
             (double)minBox / scaleFactor, (double)upperBound / scaleFactor);
@@ -970,7 +974,7 @@ public class PolygonPackingSolverService : IPolygonPackingSolverService
 
             if (status == CpSolverStatus.Feasible)
             {
-                solution.OptimalityGap = solver.BestObjectiveBound / scaleFactor / boxSizeNormalized - 1;
+                solution.OptimalityGap = 1 - solver.BestObjectiveBound / scaleFactor / boxSizeNormalized;
             }
 
             _logger.LogInformation("Solution found: box={BoxSize:F4}, efficiency={Efficiency:P1}",

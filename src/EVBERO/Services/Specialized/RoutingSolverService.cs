@@ -64,7 +64,7 @@ public class RoutingSolverService : IRoutingSolverService
             int[] startLocs, endLocs;
             RoutingIndexManager manager;
             
-            if (problemType == VrpProblemType.MultiDepot || problemType == VrpProblemType.OpenRoutes)
+            if (problemType == VrpProblemType.MultiDepot || problemType == VrpProblemType.OpenRoutes || problemType == VrpProblemType.PickupDelivery)
             {
                 // Multi-depot: each vehicle has its own start/end depot
                 startLocs = new int[problem.Vehicles.Length];
@@ -89,7 +89,7 @@ public class RoutingSolverService : IRoutingSolverService
                         _logger.LogWarning("Vehicle {vid} has no valid StartLocationId, using index {idx}", vehicle.Id, startLocs[i]);
                     }
                     
-                    // Get end location
+                    // Get end location; an open route's end is its start, reached at no cost
                     if (problem.Constraints.OpenRoutes)
                     {
                         endLocs[i] = startLocs[i];
@@ -138,12 +138,14 @@ public class RoutingSolverService : IRoutingSolverService
             // Register transit callbacks
             var distanceCallbackIndex = localRouting.RegisterTransitCallback((fromIndex, toIndex) =>
             {
+                if (problem.Constraints.OpenRoutes && localRouting.IsEnd(toIndex)) return 0;
                 var fromNode = manager.IndexToNode(fromIndex);
                 var toNode = manager.IndexToNode(toIndex);
                 return problem.DistanceMatrix[fromNode][toNode];
             });
             var timeCallbackIndex = localRouting.RegisterTransitCallback((fromIndex, toIndex) =>
             {
+                if (problem.Constraints.OpenRoutes && localRouting.IsEnd(toIndex)) return 0;
                 var fromNode = manager.IndexToNode(fromIndex);
                 var toNode = manager.IndexToNode(toIndex);
                 if (problem.TimeMatrix != null && problem.TimeMatrix.Length > 0)
@@ -165,6 +167,7 @@ public class RoutingSolverService : IRoutingSolverService
                 
                 var combinedCostCallback = localRouting.RegisterTransitCallback((fromIndex, toIndex) =>
                 {
+                    if (problem.Constraints.OpenRoutes && localRouting.IsEnd(toIndex)) return 0;
                     var fromNode = manager.IndexToNode(fromIndex);
                     var toNode = manager.IndexToNode(toIndex);
                     var distance = problem.DistanceMatrix[fromNode][toNode];
@@ -207,7 +210,7 @@ public class RoutingSolverService : IRoutingSolverService
             if (problem.Constraints.EnforceTimeWindows)
             {
                 // Add time window constraints for each location
-                for (int i = 1; i < problem.Locations.Length; i++)
+                for (int i = 0; i < problem.Locations.Length; i++)
                 {
                     var loc = problem.Locations[i];
                     if (loc.IsDepot) continue; // Skip depot as it's handled by vehicle start/end
@@ -244,6 +247,10 @@ public class RoutingSolverService : IRoutingSolverService
 
                     for (int i = 0; i < problem.Vehicles.Length; i++)
                     {
+                        // The vehicle leaves no earlier and is back no later than its working hours allow
+                        timeDimension.CumulVar(localRouting.Start(i)).SetMin(problem.Vehicles[i].WorkingHours.EarliestTime);
+                        timeDimension.CumulVar(localRouting.End(i)).SetMax(problem.Vehicles[i].WorkingHours.LatestTime);
+
                         // Create time interval for each vehicle start/end
                         var startInterval = solver.MakeFixedDurationIntervalVar(
                             timeDimension.CumulVar(localRouting.Start(i)),
@@ -471,15 +478,21 @@ public class RoutingSolverService : IRoutingSolverService
                             var previousIndex = index;
                             index = solution.Value(localRouting.NextVar(index));
                             
-                            route.Distance += problem.DistanceMatrix[manager.IndexToNode(previousIndex)][manager.IndexToNode(index)];
+                            if (!(problem.Constraints.OpenRoutes && localRouting.IsEnd(index)))
+                            {
+                                route.Distance += problem.DistanceMatrix[manager.IndexToNode(previousIndex)][manager.IndexToNode(index)];
+                            }
                         }
 
                         var endNodeIndex = manager.IndexToNode(index);
-                        route.LocationSequence.Add(problem.Locations[endNodeIndex].Id);
+                        if (!problem.Constraints.OpenRoutes)
+                        {
+                            route.LocationSequence.Add(problem.Locations[endNodeIndex].Id);
+                        }
                         
                         // Get final time
                         var endTime = timeDimension.CumulVar(index);
-                        route.Duration = solution.Min(endTime);
+                        route.Duration = solution.Min(endTime) - solution.Min(timeDimension.CumulVar(localRouting.Start(vehicleId)));
                         totalTime += route.Duration;
                         totalDistance += route.Distance;
 

@@ -152,18 +152,19 @@ public static class LocationTools
             // switch can match the normalized text.
             action = action?.ToLowerInvariant()?.Trim() ?? "help";
 
-            // Each action accepts several aliases (snake, kebab and short forms). Every handler
+            // Each action accepts several aliases (snake, kebab, camel and short forms; camel case
+            // is matched in its lower-cased form). Every handler
             // returns a user-facing string, both on success and on validation failure. Only
             // exceptions reach the catch below.
             return action switch
             {
                 "geocode" => await HandleGeocode(paramsJson),
-                "reverse_geocode" or "reverse-geocode" or "reverseGeocode" => await HandleReverseGeocode(paramsJson),
-                "distance_matrix" or "distance-matrix" or "distanceMatrix" or "distance" => await HandleDistanceMatrix(paramsJson),
+                "reverse_geocode" or "reverse-geocode" or "reversegeocode" => await HandleReverseGeocode(paramsJson),
+                "distance_matrix" or "distance-matrix" or "distancematrix" or "distance" => await HandleDistanceMatrix(paramsJson),
                 "directions" or "route" or "routes" => await HandleDirections(paramsJson),
-                "nearby" or "nearby_search" or "nearby-search" or "nearbySearch" => await HandleNearbySearch(paramsJson),
-                "textSearch" or "search" or "text_search" or "text-search" => await HandleTextSearch(paramsJson),
-                "details" or "place_details" or "place-details" or "placeDetails" => await HandlePlaceDetails(paramsJson),
+                "nearby" or "nearby_search" or "nearby-search" or "nearbysearch" => await HandleNearbySearch(paramsJson),
+                "textsearch" or "search" or "text_search" or "text-search" => await HandleTextSearch(paramsJson),
+                "details" or "place_details" or "place-details" or "placedetails" => await HandlePlaceDetails(paramsJson),
                 "help" or "?" => GetHelp(),
                 _ => $"❌ Unknown action: '{action}'\n\nValid actions: geocode, reverse_geocode, distance_matrix, directions, nearby_search, text_search, place_details, help"
             };
