@@ -32,6 +32,10 @@ public class AnalyticsToolsTests(ServerFixture server)
         Assert.Equal(Math.Round(data.EnumerateArray().Average(p => p.GetProperty("value").GetDouble()), 2), statistics.GetProperty("mean").GetDouble());
         Assert.Equal(300, statistics.GetProperty("max").GetDouble());
         Assert.Equal(48, result.GetProperty("decomposition").GetProperty("trend").GetArrayLength());
+
+        // Mostly one value: the median absolute deviation is 0, and the spike is still found.
+        var flat = Json(await server.CallAsync("analyze_time_series", new() { ["data"] = Series(24, i => i == 10 ? 300 : 100), ["seasonality"] = null }));
+        Assert.Equal("2020-11-01", Assert.Single(flat.GetProperty("anomalies").EnumerateArray()).GetProperty("timestamp").GetString());
     }
 
     [Fact]
@@ -57,6 +61,10 @@ public class AnalyticsToolsTests(ServerFixture server)
         Assert.Equal("HoltWinters", ssa.GetProperty("method").GetString());
         Assert.Equal(new[] { "2023-01", "2023-02", "2023-03" }, ssa.GetProperty("forecasts").EnumerateArray().Select(f => f.GetProperty("timestamp").GetString()));
         Assert.InRange(ssa.GetProperty("forecasts")[2].GetProperty("forecast").GetDouble(), 160, 175);
+        // MAPE in percent: the mean absolute error over values between 100 and 175.
+        var metrics = ssa.GetProperty("model_metrics");
+        var mae = metrics.GetProperty("mean_absolute_error").GetDouble();
+        Assert.InRange(metrics.GetProperty("mean_absolute_percentage_error").GetDouble(), 100 * mae / 175, 100 * mae / 100);
 
         // The mean of the last twelve months: 100 + 2 × 29.5, the sine cancels over a year.
         var average = await Forecast("MovingAverage");

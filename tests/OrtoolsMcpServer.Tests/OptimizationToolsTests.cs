@@ -104,10 +104,26 @@ public class OptimizationToolsTests(ServerFixture server)
     [Fact]
     public async Task RestaurantSampleGetsAScheduleWithinItsHardConstraints()
     {
+        var sample = SchedulingSampleGenerator.CreateSampleProblem(SchedulingScenarioType.RestaurantStaffing);
         var scheduling = server.Services.GetRequiredService<ISchedulingSolverService>();
-        var solution = await scheduling.SolveEmployeeSchedulingAsync(SchedulingSampleGenerator.CreateSampleProblem(SchedulingScenarioType.RestaurantStaffing));
+        var solution = await scheduling.SolveEmployeeSchedulingAsync(sample);
 
         Assert.Equal(LP.Models.Scheduling.SchedulingStatus.Optimal, solution.Status);
+        Assert.Null(solution.ErrorMessage);
+        Assert.All(sample.Shifts, shift => Assert.Equal(shift.RequiredStaff, solution.TaskSchedules.Values.Count(task => task.TaskId == shift.Id)));
+
+        // The LP model keeps the minimum hours when the maximum is enforced too.
+        var lp = (LP.Services.LpSolverService)server.Services.GetRequiredService<LP.Services.ILpSolverService>();
+        Assert.Empty((await lp.SolveEmployeeSchedulingAsync(sample)).Warnings);
+
+        // A night shift from 22 to 6 lasts eight hours.
+        var night = new LP.Scheduling.EmployeeSchedulingProblem
+        {
+            Employees = [new LP.Scheduling.Employee { Id = "n", Name = "N", HourlyRate = 10, MinHoursPerWeek = 8, MaxHoursPerWeek = 8 }],
+            Shifts = [new LP.Scheduling.Shift { Id = "night", Day = DayOfWeek.Monday, StartTime = TimeSpan.FromHours(22), EndTime = TimeSpan.FromHours(6) }]
+        };
+        var nightShift = Assert.Single((await scheduling.SolveEmployeeSchedulingAsync(night)).TaskSchedules.Values);
+        Assert.Equal(480, nightShift.EndTime - nightShift.StartTime);
     }
 
     [Fact]
@@ -296,6 +312,20 @@ public class OptimizationToolsTests(ServerFixture server)
         Assert.Contains("95% Confidence Intervals", sampled);
         var a = double.Parse(Regex.Match(sampled, @"  A: ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(a, 18.5, 21.5);
+    }
+
+    [Fact]
+    public async Task LargeGamesAreSampledOrRefusedWithoutEnumeratingThem()
+    {
+        // Twenty players share 100 only together.
+        var players = Enumerable.Range(1, 20).Select(i => $"P{i}").ToArray();
+        var game = JsonSerializer.Serialize(new { players, coalitionValues = new Dictionary<string, double> { [string.Join(",", players)] = 100 }, method = "MonteCarlo", monteCarloSamples = 200 });
+        var sampled = await Solve("compute_shapley_values", game, "game").WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains("Players: 20", sampled);
+        Assert.Contains("Method: MonteCarlo", sampled);
+
+        var twelve = JsonSerializer.Serialize(new { players = players.Take(12), method = "ExactEnumeration" });
+        Assert.Contains("Too many players (12) to enumerate every order", await Solve("compute_shapley_values", twelve, "game").WaitAsync(TimeSpan.FromSeconds(60)));
     }
 
     [Fact]

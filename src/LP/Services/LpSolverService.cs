@@ -88,12 +88,11 @@ namespace LP.Services
                 {
                     foreach (var employee in problem.Employees)
                     {
-                        // The lower bound is 0 whenever max hours are enforced, so MinHoursPerWeek
-                        // is applied only when EnforceMinHours is the sole flag. The upper bound
-                        // is MaxHoursPerWeek in both cases.
-                        var hoursConstraint = problem.Constraints.EnforceMaxHours ?
-                            solver.MakeConstraint(0, employee.MaxHoursPerWeek, $"max_hours_{employee.Id}") :
-                            solver.MakeConstraint(employee.MinHoursPerWeek, employee.MaxHoursPerWeek, $"hours_{employee.Id}");
+                        // The lower bound is MinHoursPerWeek whenever EnforceMinHours is set, and
+                        // 0 otherwise. The upper bound is MaxHoursPerWeek in both cases.
+                        var hoursConstraint = problem.Constraints.EnforceMinHours ?
+                            solver.MakeConstraint(employee.MinHoursPerWeek, employee.MaxHoursPerWeek, $"hours_{employee.Id}") :
+                            solver.MakeConstraint(0, employee.MaxHoursPerWeek, $"max_hours_{employee.Id}");
 
                         foreach (var shift in problem.Shifts)
                         {
@@ -101,6 +100,7 @@ namespace LP.Services
                             // 09:00–17:00 shift gives 8, so with MaxHoursPerWeek 40 at most five
                             // such shifts fit.
                             var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+                            if (shiftHours < 0) shiftHours += 24; // ends on the next day
                             hoursConstraint.SetCoefficient(
                                 assignmentVars[employee.Id][shift.Id], shiftHours);
                         }
@@ -159,6 +159,7 @@ namespace LP.Services
                     foreach (var shift in problem.Shifts)
                     {
                         var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+                        if (shiftHours < 0) shiftHours += 24; // ends on the next day
                         // For example, rate 20, an 8-hour shift, multiplier 1.5 and CostWeight 1
                         // give 240. A preference bonus of Weight 2 × Level 3 × PreferenceWeight 10
                         // = 60 then leaves a coefficient of 180.
@@ -220,6 +221,8 @@ namespace LP.Services
                                 solution.ShiftAssignments[shift.Id].Add(employee.Id);
 
                                 var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+
+                                if (shiftHours < 0) shiftHours += 24; // ends on the next day
                                 assignedHours += shiftHours;
                                 assignedCost += employee.HourlyRate * shiftHours * shift.OvertimeMultiplier;
                             }
@@ -680,8 +683,9 @@ namespace LP.Services
                     analysis.AppendLine($"   • Coefficient Range: [{minCoeff:F2}, {maxCoeff:F2}]");
                     analysis.AppendLine($"   • Average Coefficient: {avgCoeff:F2}");
 
-                    // Scaling analysis
-                    if (maxCoeff / minCoeff > 1e6)
+                    // Scaling analysis, on the sizes of the nonzero coefficients
+                    var magnitudes = coefficients.Where(c => c != 0).Select(Math.Abs).ToList();
+                    if (magnitudes.Count > 0 && magnitudes.Max() / magnitudes.Min() > 1e6)
                     {
                         analysis.AppendLine($"   ⚠️  **Poor Scaling** - Consider coefficient normalization");
                     }

@@ -274,6 +274,9 @@ namespace LP.Services
             // Detect anomalies using Modified Z-score (MAD-based, more robust)
             var deviations = values.Select(v => Math.Abs(v - median)).ToArray();
             var mad = Percentile(deviations.OrderBy(d => d).ToArray(), 50);
+            // When over half the values are equal, MAD is 0 and the scaled mean absolute deviation
+            // stands in for it.
+            var meanDeviation = deviations.Average();
 
             double adaptiveThreshold = confidenceLevel >= 0.95f ? 3.5 : 3.0;
 
@@ -283,7 +286,8 @@ namespace LP.Services
                 var isValueOutlier = value < lowerFence || value > upperFence;
 
                 // Modified Z-score: 0.6745 * (x - median) / MAD
-                var modifiedZScore = mad > 0 ? Math.Abs(0.6745 * (value - median) / mad) : 0;
+                var modifiedZScore = mad > 0 ? Math.Abs(0.6745 * (value - median) / mad)
+                    : meanDeviation > 0 ? Math.Abs(value - median) / (1.253314 * meanDeviation) : 0;
                 var isStatisticalOutlier = modifiedZScore > adaptiveThreshold;
 
                 // A point is reported only when the IQR fences and the modified z-score both call
@@ -527,6 +531,7 @@ namespace LP.Services
                 level = alpha * (observed - seasonal[seasonalIndex]) + (1 - alpha) * (level + trend);
 
                 // Update trend
+                var prevTrend = trend;
                 trend = beta * (level - prevLevel) + (1 - beta) * trend;
 
                 // Update seasonal
@@ -537,9 +542,9 @@ namespace LP.Services
                 fittedLevel[t] = level;
                 fittedTrend[t] = trend;
                 fittedSeasonal[t] = seasonal[seasonalIndex];
-                // The fitted value uses the level and seasonal factor held before values[t] was
-                // absorbed.
-                fittedValues[t] = prevLevel + trend + prevSeasonal;
+                // The fitted value uses the level, trend and seasonal factor held before values[t]
+                // was absorbed.
+                fittedValues[t] = prevLevel + prevTrend + prevSeasonal;
             }
 
             // Generate forecasts
@@ -568,7 +573,7 @@ namespace LP.Services
             double zScore = request.ConfidenceLevel >= 0.99f ? 2.576 :
                            request.ConfidenceLevel >= 0.95f ? 1.96 :
                            request.ConfidenceLevel >= 0.90f ? 1.645 :
-                           1.96;
+                           MathNet.Numerics.Distributions.Normal.InvCDF(0, 1, 0.5 + request.ConfidenceLevel / 2.0);
 
             // Ensure non-negative forecasts if original data is all positive
             var allNonNegative = values.All(v => v > 0);
@@ -816,7 +821,7 @@ namespace LP.Services
             double zScore = request.ConfidenceLevel >= 0.99f ? 2.576 :
                            request.ConfidenceLevel >= 0.95f ? 1.96 :
                            request.ConfidenceLevel >= 0.90f ? 1.645 :
-                           1.96;
+                           MathNet.Numerics.Distributions.Normal.InvCDF(0, 1, 0.5 + request.ConfidenceLevel / 2.0);
 
             // Non-negativity is checked on the window only, not the whole history.
             var allNonNegative = recentValues.All(v => v > 0);
@@ -882,7 +887,7 @@ namespace LP.Services
             double zScore = request.ConfidenceLevel >= 0.99f ? 2.576 :
                            request.ConfidenceLevel >= 0.95f ? 1.96 :
                            request.ConfidenceLevel >= 0.90f ? 1.645 :
-                           1.96;
+                           MathNet.Numerics.Distributions.Normal.InvCDF(0, 1, 0.5 + request.ConfidenceLevel / 2.0);
 
             var allNonNegative = values.All(v => v > 0);
 
@@ -1744,8 +1749,8 @@ namespace LP.Services
                 var error = actual[i] - fitted[i];
                 mae += Math.Abs(error);
                 sumSquaredError += error * error;
-                // Zero actuals are left out of MAPE, and the result is a fraction rather than a
-                // percentage.
+                // Zero actuals are left out of MAPE, which is given in percent like the other
+                // methods' metrics.
                 if (actual[i] != 0)
                 {
                     mape += Math.Abs(error / actual[i]);
@@ -1759,7 +1764,7 @@ namespace LP.Services
 
             mae /= validCount;
             rmse = Math.Sqrt(sumSquaredError / validCount);
-            mape = percentageCount > 0 ? mape / percentageCount : 0;
+            mape = percentageCount > 0 ? mape / percentageCount * 100 : 0;
 
             // Calculate R-squared
             var meanActual = actual.Skip(skipFirst).Average();

@@ -369,6 +369,11 @@ public class FlexibleDomainConverter : JsonConverter<long[]>
                     {
                         max = reader.GetInt64();
                     }
+                    else
+                    {
+                        // Any other value, nested ones too, is passed over whole.
+                        reader.Skip();
+                    }
                 }
             }
             // If either bound is missing or is not a number, the result is empty; a partial range

@@ -143,6 +143,11 @@ public static class HybridCollisionValidator
                 }
             }
             
+            // A push may have moved an item into another one, so all pairs are checked again
+            if (overlaps.Count == 0)
+            {
+                overlaps.AddRange(ValidateSolution(repaired, polygon));
+            }
             if (overlaps.Count == 0)
             {
                 double fixedBoxSize = CalculateBoxSize(repaired);

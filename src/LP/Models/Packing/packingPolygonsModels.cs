@@ -507,9 +507,8 @@ namespace LP.Models.Packing
             // dividing by zero.
             double cv = projection.AverageMultiplier > 0 ? stdDev / projection.AverageMultiplier : 1.0;
             
-            // The count comes from the size of the range, not from the number of successful
-            // results. Failed N inside the range still count toward confidence.
-            int solvedCount = maxN - startN + 1;
+            // The count is the number of successful results, so failed N do not add confidence.
+            int solvedCount = multipliers.Count;
             if (solvedCount >= 100 && cv < 0.1)
                 projection.Confidence = "High";
             else if (solvedCount >= 30 && cv < 0.2)

@@ -246,11 +246,10 @@ namespace LP.Services.Specialized
                 // Calculate domain sizes
                 var totalDomainSize = problem.Variables
                     .Where(v => v.Type != CpVariableType.Boolean)
-                    .Sum(v => v.Domain.Length > 0 ? v.Domain.Length : (int)(v.UpperBound - v.LowerBound + 1));
+                    .Sum(v => v.Domain.Length > 0 ? v.Domain.Length : v.UpperBound - v.LowerBound + 1);
                 // An explicit domain counts its entries, duplicates included; otherwise the count
                 // is UpperBound - LowerBound + 1, so bounds 0..9 give 10. Boolean variables are
-                // not counted. Enumerable.Sum over int throws OverflowException if the total
-                // passes int.MaxValue.
+                // not counted. The total is a long, so wide bounds do not wrap.
                 analysis.AppendLine($"Total Domain Size: {totalDomainSize:N0}");
                 
                 // Complexity estimate

@@ -46,7 +46,7 @@ public class GameTheorySolverService : IGameTheorySolverService
 
             _logger?.LogInformation(
                 "Computing Shapley values for {NumPlayers} players using {Method} method",
-                numPlayers, game.Method);
+                numPlayers, method);
 
             // Compute Shapley values
             var result = method switch
@@ -61,8 +61,9 @@ public class GameTheorySolverService : IGameTheorySolverService
             result.ComputeTimeMs = stopwatch.Elapsed.TotalMilliseconds;
             result.NumPlayers = numPlayers;
 
-            // Analyze game properties
-            result.Properties = await AnalyzeGamePropertiesAsync(game);
+            // Analyze game properties. The checks pair every two coalitions (4^n), so they run only
+            // for games small enough for exact computation.
+            result.Properties = numPlayers <= ExactThreshold ? await AnalyzeGamePropertiesAsync(game) : null;
 
             // Check efficiency
             var grandCoalitionKey = GetCoalitionKey(game.Players.ToHashSet());
@@ -440,12 +441,22 @@ public class GameTheorySolverService : IGameTheorySolverService
             };
         }
 
-        if (game.Players.Length > 20 && game.Method != ShapleyMethod.MonteCarlo)
+        if (game.Players.Length > 20 && game.Method != ShapleyMethod.MonteCarlo && game.Method != ShapleyMethod.Auto)
         {
             return new ShapleyValueResult
             {
                 Status = ShapleyStatus.InvalidInput,
                 ErrorMessage = $"Too many players ({game.Players.Length}) for exact computation. Use MonteCarlo method or limit to 20 players."
+            };
+        }
+
+        // Enumeration walks all n! orders of the players
+        if (game.Players.Length > ExactThreshold && game.Method == ShapleyMethod.ExactEnumeration)
+        {
+            return new ShapleyValueResult
+            {
+                Status = ShapleyStatus.InvalidInput,
+                ErrorMessage = $"Too many players ({game.Players.Length}) to enumerate every order. Use DirectFormula or MonteCarlo, or limit to {ExactThreshold} players."
             };
         }
 

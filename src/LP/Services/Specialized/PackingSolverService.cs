@@ -28,7 +28,7 @@ namespace LP.Services.Specialized
 
                 // CreateSolver returns null when the SCIP backend is unavailable. That case is
                 // reported as Infeasible, the same as a model with no solution.
-                Solver solver = Solver.CreateSolver("SCIP");
+                using Solver solver = Solver.CreateSolver("SCIP");
                 if (solver == null)
                 {
                     return Task.FromResult(new PackingSolution
@@ -128,7 +128,8 @@ namespace LP.Services.Specialized
 
                 var solution = new PackingSolution
                 {
-                    Status = resultStatus == Solver.ResultStatus.OPTIMAL ? PackingStatus.Optimal : PackingStatus.Infeasible,
+                    Status = resultStatus == Solver.ResultStatus.OPTIMAL ? PackingStatus.Optimal
+                        : resultStatus == Solver.ResultStatus.FEASIBLE ? PackingStatus.Feasible : PackingStatus.Infeasible,
                     SolveTimeMs = stopwatch.ElapsedMilliseconds,
                     BinAssignments = new Dictionary<string, List<string>>(),
                     ItemAssignments = new Dictionary<string, string>()
@@ -196,7 +197,7 @@ namespace LP.Services.Specialized
                 // For knapsack, we typically have one bin with capacity
                 // Use Google OR-Tools KnapsackSolver
 
-                var solver = new KnapsackSolver(KnapsackSolver.SolverType.KNAPSACK_MULTIDIMENSION_BRANCH_AND_BOUND_SOLVER, "KnapsackSolver");
+                using var solver = new KnapsackSolver(KnapsackSolver.SolverType.KNAPSACK_MULTIDIMENSION_BRANCH_AND_BOUND_SOLVER, "KnapsackSolver");
 
                 // Profits: value of each item when selected into the knapsack
                 long[] values = problem.Items.Select(item => (long)item.Value).ToArray();

@@ -308,11 +308,11 @@ public class ParameterizedCpExpander
             return tuples;
         }
 
-        // Pattern: all(groupName) — yields no index tuples
+        // Pattern: all(groupName) — generates (1), (2), ..., (n), one tuple per element
         var allMatch = Regex.Match(over, @"^all\((\w+)\)$");
         if (allMatch.Success)
         {
-            return new List<int[]>();
+            return Enumerable.Range(1, GetGroupCount(allMatch.Groups[1].Value)).Select(i => new[] { i }).ToList();
         }
 
         // Otherwise try as a direct indexing expression (pairs, triples, etc.)

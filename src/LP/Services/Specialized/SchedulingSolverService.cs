@@ -220,6 +220,7 @@ public class SchedulingSolverService : ISchedulingSolverService
                     foreach (var shift in problem.Shifts)
                     {
                         var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+                        if (shiftHours < 0) shiftHours += 24; // ends on the next day
                         // Hours are truncated to whole numbers for the solver, so a 7.5 hour shift
                         // counts as 7 toward the limits.
                         builder.AddTerm(assignment[employee.Id][shift.Id], (long)shiftHours);
@@ -244,6 +245,7 @@ public class SchedulingSolverService : ISchedulingSolverService
                 foreach (var shift in problem.Shifts)
                 {
                     var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+                    if (shiftHours < 0) shiftHours += 24; // ends on the next day
 
                     // Cost component
                     var shiftCost = (long)(employee.HourlyRate * shiftHours * shift.OvertimeMultiplier * problem.Objective.CostWeight);
@@ -297,7 +299,19 @@ public class SchedulingSolverService : ISchedulingSolverService
                         {
                             employeeHours.Add(shift.Id);
                             var shiftHours = (shift.EndTime - shift.StartTime).TotalHours;
+                            if (shiftHours < 0) shiftHours += 24; // ends on the next day
                             totalHours += shiftHours;
+
+                            // The assignment is kept as a task (the shift) on a machine (the
+                            // employee), timed in minutes from the start of the week.
+                            var start = (int)shift.Day * 1440 + (int)shift.StartTime.TotalMinutes;
+                            solution.TaskSchedules[$"{employee.Id}:{shift.Id}"] = new TaskSchedule
+                            {
+                                TaskId = shift.Id,
+                                MachineId = employee.Id,
+                                StartTime = start,
+                                EndTime = start + (int)(shiftHours * 60)
+                            };
                         }
                     }
 
@@ -312,6 +326,8 @@ public class SchedulingSolverService : ISchedulingSolverService
                     }
                 }
 
+                // Compliance notes, if any, go with the schedule.
+                solution.ErrorMessage = assignments.Count > 0 ? string.Join("\n", assignments) : null;
                 _logger.LogInformation("Employee scheduling solution found");
             }
             else
