@@ -230,7 +230,7 @@ public static class LinearProgrammingTools
     {
         var assetNames = new[] { "US_Stocks", "Intl_Stocks", "Bonds", "REITs" };
 
-        // SIMPLIFIED: Use basic array instead of complex factor model
+        // Use basic array instead of complex factor model
         var factorLoadings = new double[][] {
             new[] { 0.80, -0.10 },  // US_Stocks: High market beta, negative rate sensitivity
             new[] { 0.75, -0.05 },  // Intl_Stocks: Market exposure, slight rate sensitivity

@@ -75,8 +75,7 @@ public static class OptimizationTools
     {
         try
         {
-            var analysis = await solverService.AnalyzeAsync(problem);
-            return analysis;
+            return await solverService.AnalyzeAsync(problem);
         }
         catch (Exception ex)
         {
@@ -96,8 +95,7 @@ public static class OptimizationTools
     {
         try
         {
-            var analysis = await solverService.AnalyzeQuadraticAsync(problem);
-            return analysis;
+            return await solverService.AnalyzeQuadraticAsync(problem);
         }
         catch (Exception ex)
         {
@@ -796,7 +794,7 @@ public static class OptimizationTools
         };
     }
 
-    // ==================== NEW OPTIMIZATION TOOLS ====================
+    // ==================== SPECIALIZED OPTIMIZATION TOOLS ====================
 
     /// <summary>
     /// Solve a constraint programming problem using CP-SAT.

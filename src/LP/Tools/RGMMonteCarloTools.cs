@@ -291,7 +291,7 @@ public static class RGMMonteCarloTools
         var portfolio = new List<RGMProduct>();
         var random = new Random(42);
 
-        var (namePrefix, basePrice, baseVolume, elasticity, crossElast, margin, growth, _) =
+        var (namePrefix, basePrice, baseVolume, elasticity, crossElast, margin, _, _) =
             GetIndustryParameters(industry);
 
         for (int i = 0; i < numberOfProducts; i++)

@@ -18,35 +18,35 @@ public enum OptimizationProblemType
     ConstraintProgramming,
 
     /// <summary>
-    /// LAP.Assignment problems
+    /// Assignment problems
     /// Use for: worker assignment, task allocation, Hungarian algorithm
     /// </summary>
     [Description("Solve assignment problems where workers/agents are assigned to tasks. Use for: assigning workers to tasks, task allocation, Hungarian algorithm cost optimization")]
     Assignment,
 
     /// <summary>
-    /// LAP.Job Shop Scheduling
+    /// Job Shop Scheduling
     /// Use for: manufacturing job scheduling with NoOverlap and LinearExpr makespan minimization
     /// </summary>
     [Description("Solve job shop scheduling problems where jobs must be scheduled on machines with precedence constraints and NoOverlap. Use for: manufacturing job scheduling, production planning, minimizing makespan or total tardiness")]
     JobShopScheduling,
 
     /// <summary>
-    /// LAP.2D Bin Packing
+    /// 2D Bin Packing
     /// Use for: 2D rectangle placement, strip packing, NoOverlap2D
     /// </summary>
     [Description("Solve 2D bin packing / rectangle placement problems. Use for: packing rectangles into fixed-size containers without overlap, strip packing, NoOverlap2D constraint")]
     BinPacking,
 
     /// <summary>
-    /// LAP.Knapsack problems
+    /// Knapsack problems
     /// Use for: resource allocation, item selection
     /// </summary>
     [Description("Solve knapsack (1D/2D/3D) problems with capacity constraints. Use for: item selection under weight/volume limits, resource allocation, value maximization")]
     Knapsack,
 
     /// <summary>
-    /// LAP.Polygon 2D Bin Packing
+    /// Polygon 2D Bin Packing
     /// Use for: Polygon packing into rectangular bins with demands
     /// </summary>
     [Description("Solve polygon packing problems. Use for: packing convex polygons into rectangular bins with demand quantities, minimizing area, multi-bin polygon placement")]
@@ -81,14 +81,14 @@ public enum OptimizationProblemType
     MinCostFlow,
 
     /// <summary>
-    /// Shapley Value (COOP-10)
+    /// Shapley Value
     /// Use for: Computing each player's expected marginal contribution
     /// </summary>
     [Description("Shapley Value calculation. USE THIS for cooperative game theory: computing each player's expected marginal contribution when players form coalitions")]
     ShapleyValue,
 
     /// <summary>
-    /// Banzhaf Power Index (COOP-11)
+    /// Banzhaf Power Index
     /// Use for: Measuring voting power in weighted voting games
     /// </summary>
     [Description("Banzhaf Power Index calculation. USE THIS for EU Council voting power, shareholder power analysis, or weighted voting game analysis")]
