@@ -1541,7 +1541,7 @@ namespace LP.Services
             {
                 // Try to extract numeric part
                 var compact = lastTimestamp.Replace("-", "");
-                if (int.TryParse(compact.Substring(0, Math.Min(6, compact.Length)), out var numericPart))
+                if (int.TryParse(compact.Substring(0, Math.Min(6, compact.Length)), out _))
                 {
                     for (int i = 1; i <= count; i++)
                     {

@@ -81,7 +81,7 @@ namespace LP.Services.Specialized
                             intVar = model.NewIntVar(minVal, maxVal, v.Name);
                             
                             // Add value restrictions using OnlyEnforceIf
-                            var allowedValues = v.Domain.Select(v => (long)v).ToArray();
+                            var allowedValues = v.Domain.ToArray();
                             AddValueRestriction(model, intVar, allowedValues);
                                     
                             _logger.LogDebug($"Created CP variable {v.Name}: discrete domain [{string.Join(",", allowedValues)}]");
@@ -182,7 +182,7 @@ namespace LP.Services.Specialized
                         // Only user-declared variables are reported. Interval ends, expression
                         // temporaries and "allow_" booleans are never entered in this dictionary.
                         var value = solver.Value(variables[name]);
-                        solution.VariableValues[name] = (long)value;
+                        solution.VariableValues[name] = value;
                     }
                     
                     // Calculate objective value if objective was defined

@@ -41,7 +41,7 @@ public class NetworkFlowSolverService(ILogger<NetworkFlowSolverService> logger) 
                 {
                     // OR-Tools takes whole-number capacities, so any fractional part is dropped
                     // here.
-                    var arcIndex = maxFlow.AddArcWithCapacity(fromIndex, toIndex, (long)arc.Capacity);
+                    var arcIndex = maxFlow.AddArcWithCapacity(fromIndex, toIndex, arc.Capacity);
                     arcIndexMap[arc.Id] = arcIndex;
                 }
             }
@@ -136,7 +136,7 @@ public class NetworkFlowSolverService(ILogger<NetworkFlowSolverService> logger) 
                     // Convert cost to int64 scale (multiply by 1000 for precision)
                     var scaledCost = (long)Math.Round(arc.UnitCost * 1000);
 
-                    var arcIndex = minCostFlow.AddArcWithCapacityAndUnitCost(fromIndex, toIndex, (long)arc.Capacity, scaledCost);
+                    var arcIndex = minCostFlow.AddArcWithCapacityAndUnitCost(fromIndex, toIndex, arc.Capacity, scaledCost);
                     arcIndexMap[arc.Id] = arcIndex;
                 }
             }

@@ -228,11 +228,11 @@ public class SchedulingSolverService : ISchedulingSolverService
 
                     if (problem.Constraints.EnforceMaxHours)
                     {
-                        model.Add(builder <= (long)employee.MaxHoursPerWeek);
+                        model.Add(builder <= employee.MaxHoursPerWeek);
                     }
                     if (problem.Constraints.EnforceMinHours)
                     {
-                        model.Add(builder >= (long)employee.MinHoursPerWeek);
+                        model.Add(builder >= employee.MinHoursPerWeek);
                     }
                 }
             }
